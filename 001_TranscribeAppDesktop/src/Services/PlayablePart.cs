@@ -1,0 +1,12 @@
+using System.Runtime.CompilerServices;
+using System.Windows;
+using Microsoft.Win32;
+using TranscribeApp.Core;
+using TranscribeApp.Core.Backend;
+
+namespace TranscribeApp.Desktop.Services;
+
+/// <summary>
+/// Identifies a part by Id, with a start and end given in StartMs and EndMs.
+/// </summary>
+public sealed record PlayablePart(string Id, long StartMs, long EndMs);
