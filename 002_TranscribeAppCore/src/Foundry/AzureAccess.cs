@@ -11,15 +11,6 @@ public abstract record FoundryCall
     public sealed record FastTranscription : FoundryCall;
 }
 
-/// <summary>Como chegar ao servidor de IA: direto ao recurso da Azure ou pelo backend do Voxtra.</summary>
-public interface IAzureAccess
-{
-    /// <summary>Token do Cognitive Services para o Speech SDK: no speech-to-text e no text-to-speech.</summary>
-    ValueTask<string> SpeechTokenAsync(Guid? usageSession, CancellationToken ct);
-    /// <summary>Requisição autenticada para o endpoint do modelo certo.</summary>
-    ValueTask<HttpRequestMessage> RequestAsync(FoundryCall call, HttpContent content, CancellationToken ct);
-}
-
 /// <summary>Direto ao recurso da Azure configurado, com tokens do <see cref="TokenProvider"/>.</summary>
 public sealed class PersonalAzureAccess : IAzureAccess
 {

@@ -135,4 +135,4 @@ public sealed class TokenProvider(FoundryOptions options, string authDir, bool a
 }
 
 /// <summary>Não há login nem cache silencioso: o chamador decide se espera o login ou pula.</summary>
-public sealed class SignInRequiredException(string message = "Entre na sua conta do Azure para transcrever. A gravação fica salva e é processada depois do login.") : FoundryException(message, Retryable: true);
+public sealed class SignInRequiredException(string message = "Entre na sua conta do Azure para transcrever. A gravação fica salva e é processada depois do login.") : FoundryException(message, retryable: true);

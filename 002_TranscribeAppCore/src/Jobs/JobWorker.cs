@@ -109,7 +109,7 @@ public sealed class JobWorker : IAsyncDisposable
         catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
         {
             var retry = ex is FoundryException { Retryable: true };
-            var now_dead = _queue.Fail(job.Id, ex.Message, deadLetter: !retry);
+            var now_dead = _queue.Fail(job.Id, ex.Message, permanent: !retry);
             if (job.Kind == "finalize")
                 _store.SetStatus(job.RecordingId, now_dead ? "failed" : "queued",
                     now_dead ? ex.Message : ex.Message + " Tentando de novo em instantes.");
@@ -141,7 +141,7 @@ public sealed class JobWorker : IAsyncDisposable
             language = FinalTranslator.ScriptSample(target);
         }
         var output = await _foundry.ChatAsync(AnalysisSystemPrompt, AiPrompts.UserMessage(instruction, text), ct,
-                                        expectedScript: language);
+                                        allowedScripts: language);
         _store.UpdateAiAction(action.Id, "done", output, null, _foundry.ChatModel);
     }
 

@@ -1,0 +1,320 @@
+// Stand-in for the Azure Speech SDK (NuGet package Microsoft.CognitiveServices.Speech), which no
+// registry reachable here serves. It holds only the types and members that the library's live
+// engines call. It talks to no service: the push stream keeps what is written to it, the configs
+// keep what is set on them, and the recognizers start, stop and end their session, but they
+// recognize no speech and raise no results. Where the real package can be had, it takes this
+// project's place.
+using Microsoft.CognitiveServices.Speech.Audio;
+
+namespace Microsoft.CognitiveServices.Speech
+{
+    public enum PropertyId
+    {
+        SpeechServiceConnection_LanguageIdMode,
+        SpeechServiceConnection_AutoDetectSourceLanguageResult,
+        SpeechServiceResponse_DiarizeIntermediateResults,
+    }
+
+    public enum ResultReason { NoMatch, RecognizedSpeech, TranslatedSpeech }
+
+    public enum CancellationReason { Error = 1, EndOfStream = 2 }
+
+    public enum CancellationErrorCode { NoError, AuthenticationFailure, Forbidden, TooManyRequests, ConnectionFailure }
+
+    /// <summary>Named values of a config or a result; a missing one reads as "".</summary>
+    public sealed class PropertyCollection
+    {
+        private readonly Dictionary<PropertyId, string> _values = [];
+
+        public string GetProperty(PropertyId id) => _values.GetValueOrDefault(id, "");
+
+        public void SetProperty(PropertyId id, string value) => _values[id] = value;
+    }
+
+    public class SpeechConfig
+    {
+        private protected SpeechConfig(string authorizationToken, string region)
+            => (AuthorizationToken, Region) = (authorizationToken, region);
+
+        public static SpeechConfig FromAuthorizationToken(string authorizationToken, string region)
+            => new(authorizationToken, region);
+
+        public string AuthorizationToken { get; set; }
+        public string Region { get; }
+        public string SpeechRecognitionLanguage { get; set; } = "";
+        public PropertyCollection Properties { get; } = new();
+
+        public void SetProperty(PropertyId id, string value) => Properties.SetProperty(id, value);
+
+        public string GetProperty(PropertyId id) => Properties.GetProperty(id);
+    }
+
+    public sealed class AutoDetectSourceLanguageConfig
+    {
+        private AutoDetectSourceLanguageConfig(string[] languages) => Languages = languages;
+
+        public static AutoDetectSourceLanguageConfig FromLanguages(string[] languages) => new(languages);
+
+        public IReadOnlyList<string> Languages { get; }
+    }
+
+    public class SessionEventArgs(string sessionId) : EventArgs
+    {
+        public string SessionId { get; } = sessionId;
+    }
+
+    /// <summary>What a recognition result carries; the stand-in never makes one.</summary>
+    public class RecognitionResult
+    {
+        private protected RecognitionResult() { }
+
+        public string Text { get; private protected init; } = "";
+        public ResultReason Reason { get; private protected init; }
+        public long OffsetInTicks { get; private protected init; }
+        public TimeSpan Duration { get; private protected init; }
+        public PropertyCollection Properties { get; } = new();
+    }
+
+    /// <summary>Why a session ended early: an error always carries its code.</summary>
+    public class CancellationEventArgs(CancellationReason reason, CancellationErrorCode errorCode, string errorDetails)
+        : EventArgs
+    {
+        public CancellationReason Reason { get; } = reason;
+        public CancellationErrorCode ErrorCode { get; } = errorCode;
+        public string ErrorDetails { get; } = errorDetails;
+    }
+
+    public sealed class PhraseListGrammar
+    {
+        private readonly List<string> _phrases;
+
+        private PhraseListGrammar(List<string> phrases) => _phrases = phrases;
+
+        public static PhraseListGrammar FromRecognizer(Recognizer recognizer) => new(recognizer.Phrases);
+
+        public void AddPhrase(string phrase) => _phrases.Add(phrase);
+    }
+
+    /// <summary>
+    /// One recognition session over an audio config. Starting without a token cancels with an
+    /// authentication error; otherwise the session runs until it is stopped or its push stream
+    /// is closed, and then raises SessionStopped once.
+    /// </summary>
+    public abstract class Recognizer : IDisposable
+    {
+        private readonly AudioConfig _audio;
+        private readonly object _lock = new();
+        private string? _session;
+
+        private protected Recognizer(string authorizationToken, AudioConfig audio)
+        {
+            AuthorizationToken = authorizationToken;
+            _audio = audio;
+            _audio.Stream.Closed += EndSession;
+        }
+
+        public string AuthorizationToken { get; set; }
+        internal List<string> Phrases { get; } = [];
+
+        public event EventHandler<SessionEventArgs>? SessionStopped;
+
+        private protected Task StartAsync() => Task.Run(() =>
+        {
+            if (string.IsNullOrEmpty(AuthorizationToken))
+            {
+                RaiseCanceled(new CancellationEventArgs(CancellationReason.Error,
+                    CancellationErrorCode.AuthenticationFailure, "No authorization token was given."));
+                return;
+            }
+            lock (_lock) _session ??= Guid.NewGuid().ToString("N");
+            // A stream closed before the start ends the session at once.
+            if (_audio.Stream.IsClosed) EndSession();
+        });
+
+        private protected Task StopAsync() => Task.Run(EndSession);
+
+        private protected abstract void RaiseCanceled(CancellationEventArgs e);
+
+        private void EndSession()
+        {
+            string? session;
+            lock (_lock) (session, _session) = (_session, null);
+            if (session is not null) SessionStopped?.Invoke(this, new SessionEventArgs(session));
+        }
+
+        public void Dispose()
+        {
+            _audio.Stream.Closed -= EndSession;
+            EndSession();
+        }
+    }
+}
+
+namespace Microsoft.CognitiveServices.Speech.Audio
+{
+    public sealed class AudioStreamFormat
+    {
+        private AudioStreamFormat(uint samplesPerSecond, byte bitsPerSample, byte channels)
+            => (SamplesPerSecond, BitsPerSample, Channels) = (samplesPerSecond, bitsPerSample, channels);
+
+        public static AudioStreamFormat GetWaveFormatPCM(uint samplesPerSecond, byte bitsPerSample, byte channels)
+            => new(samplesPerSecond, bitsPerSample, channels);
+
+        public uint SamplesPerSecond { get; }
+        public byte BitsPerSample { get; }
+        public byte Channels { get; }
+    }
+
+    public abstract class AudioInputStream : IDisposable
+    {
+        public static PushAudioInputStream CreatePushStream(AudioStreamFormat format) => new(format);
+
+        public abstract void Dispose();
+    }
+
+    /// <summary>Audio pushed in by the caller and kept until it is disposed; Close marks its end.</summary>
+    public sealed class PushAudioInputStream : AudioInputStream
+    {
+        private readonly MemoryStream _data = new();
+
+        internal PushAudioInputStream(AudioStreamFormat format) => Format = format;
+
+        public AudioStreamFormat Format { get; }
+        public long Length { get { lock (_data) return _data.Length; } }
+        internal bool IsClosed { get; private set; }
+        internal event Action? Closed;
+
+        public void Write(byte[] dataBuffer, int size)
+        {
+            lock (_data)
+            {
+                ObjectDisposedException.ThrowIf(!_data.CanWrite, this);
+                if (!IsClosed) _data.Write(dataBuffer, 0, size);
+            }
+        }
+
+        public void Close()
+        {
+            lock (_data)
+            {
+                if (IsClosed) return;
+                IsClosed = true;
+            }
+            Closed?.Invoke();
+        }
+
+        public override void Dispose()
+        {
+            lock (_data) _data.Dispose();
+        }
+    }
+
+    public sealed class AudioConfig : IDisposable
+    {
+        private AudioConfig(PushAudioInputStream stream) => Stream = stream;
+
+        public static AudioConfig FromStreamInput(AudioInputStream audioStream)
+            => new((PushAudioInputStream)audioStream);
+
+        internal PushAudioInputStream Stream { get; }
+
+        public void Dispose() { }
+    }
+}
+
+namespace Microsoft.CognitiveServices.Speech.Transcription
+{
+    public sealed class ConversationTranscriptionResult : RecognitionResult
+    {
+        private ConversationTranscriptionResult() { }
+
+        public string SpeakerId { get; private init; } = "";
+    }
+
+    public sealed class ConversationTranscriptionEventArgs : EventArgs
+    {
+        private ConversationTranscriptionEventArgs(ConversationTranscriptionResult result) => Result = result;
+
+        public ConversationTranscriptionResult Result { get; }
+    }
+
+    public sealed class ConversationTranscriptionCanceledEventArgs(CancellationEventArgs e)
+        : CancellationEventArgs(e.Reason, e.ErrorCode, e.ErrorDetails);
+
+    public sealed class ConversationTranscriber(SpeechConfig config, AudioConfig audio)
+        : Recognizer(config.AuthorizationToken, audio)
+    {
+        public SpeechConfig Config { get; } = config;
+
+#pragma warning disable CS0067 // results come only from a real service
+        public event EventHandler<ConversationTranscriptionEventArgs>? Transcribing;
+        public event EventHandler<ConversationTranscriptionEventArgs>? Transcribed;
+#pragma warning restore CS0067
+        public event EventHandler<ConversationTranscriptionCanceledEventArgs>? Canceled;
+
+        public Task StartTranscribingAsync() => StartAsync();
+
+        public Task StopTranscribingAsync() => StopAsync();
+
+        private protected override void RaiseCanceled(CancellationEventArgs e)
+            => Canceled?.Invoke(this, new ConversationTranscriptionCanceledEventArgs(e));
+    }
+}
+
+namespace Microsoft.CognitiveServices.Speech.Translation
+{
+    public sealed class SpeechTranslationConfig : SpeechConfig
+    {
+        private SpeechTranslationConfig(Uri endpoint) : base("", "") => Endpoint = endpoint;
+
+        public static SpeechTranslationConfig FromEndpoint(Uri endpoint) => new(endpoint);
+
+        public Uri Endpoint { get; }
+        public IReadOnlyList<string> TargetLanguages => _targets;
+        private readonly List<string> _targets = [];
+
+        public void AddTargetLanguage(string language) => _targets.Add(language);
+    }
+
+    public sealed class TranslationRecognitionResult : RecognitionResult
+    {
+        private TranslationRecognitionResult() { }
+
+        public IReadOnlyDictionary<string, string> Translations { get; private init; } = new Dictionary<string, string>();
+    }
+
+    public sealed class TranslationRecognitionEventArgs : EventArgs
+    {
+        private TranslationRecognitionEventArgs(TranslationRecognitionResult result) => Result = result;
+
+        public TranslationRecognitionResult Result { get; }
+    }
+
+    public sealed class TranslationRecognitionCanceledEventArgs(CancellationEventArgs e)
+        : CancellationEventArgs(e.Reason, e.ErrorCode, e.ErrorDetails);
+
+    public sealed class TranslationRecognizer : Recognizer
+    {
+        public TranslationRecognizer(SpeechTranslationConfig config, AudioConfig audio)
+            : this(config, null, audio) { }
+
+        public TranslationRecognizer(SpeechTranslationConfig config, AutoDetectSourceLanguageConfig? languages, AudioConfig audio)
+            : base(config.AuthorizationToken, audio) => (Config, Languages) = (config, languages);
+
+        public SpeechTranslationConfig Config { get; }
+        public AutoDetectSourceLanguageConfig? Languages { get; }
+
+#pragma warning disable CS0067 // results come only from a real service
+        public event EventHandler<TranslationRecognitionEventArgs>? Recognizing;
+        public event EventHandler<TranslationRecognitionEventArgs>? Recognized;
+#pragma warning restore CS0067
+        public event EventHandler<TranslationRecognitionCanceledEventArgs>? Canceled;
+
+        public Task StartContinuousRecognitionAsync() => StartAsync();
+
+        public Task StopContinuousRecognitionAsync() => StopAsync();
+
+        private protected override void RaiseCanceled(CancellationEventArgs e)
+            => Canceled?.Invoke(this, new TranslationRecognitionCanceledEventArgs(e));
+    }
+}
