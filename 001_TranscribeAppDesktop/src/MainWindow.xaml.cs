@@ -301,7 +301,7 @@ public partial class MainWindow : Window
             foreach (var (label, provider, style) in new[]
             {
                 ("Entrar com Google", SignInProvider.Google, "Btn.Primary"),
-                (backend.Account is null || backend.NeedsSignIn ? "Entrar ou criar conta com e-mail" : "Entrar com outra conta", SignInProvider.Email, "Btn.Secondary")
+                (backend.Account is null || backend.NeedsSignIn ? "Entrar ou criar conta com e-mail" : "Entrar com outra conta", SignInProvider.Any, "Btn.Secondary")
             })
             {
                 var enter = new Button { Content = label, Style = (Style)FindResource(style), Margin = new Thickness(0, 0, 8, 0) };

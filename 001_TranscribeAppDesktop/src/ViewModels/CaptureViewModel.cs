@@ -395,6 +395,50 @@ public abstract partial class CaptureViewModel : ObservableObject
         "minuto confirmado.\n\nEncerrar a outra gravação e começar?",
         "Já existe outra gravação aberta", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
 
+    /// <summary>
+    /// Opens this recording's usage session on the account backend, or shows why it can't be
+    /// opened and returns false.
+    /// </summary>
+    private async Task<bool> OpenUsageAsync(BackendClient backend)
+    {
+        var kind = _kind == "translate" ? UsageKind.Translate : UsageKind.Live;
+        try
+        {
+            _meter = await UsageMeter.OpenAsync(backend, kind, App.UsageMarker);
+            return true;
+        }
+        catch (SessionConflictException ex) when (ex.OpenSessionId is { } open)
+        {
+            if (!ConfirmEndForgotten())
+                return false;
+            try
+            {
+                await backend.EndSessionAsync(open, 0, abandoned: true);
+                _meter = await UsageMeter.OpenAsync(backend, kind, App.UsageMarker);
+                return true;
+            }
+            catch (BackendException again) { ShowUsageError(again); }
+        }
+        catch (BackendException ex) { ShowUsageError(ex); }
+        return false;
+    }
+
+    private void ShowUsageError(BackendException ex)
+    {
+        switch (ex)
+        {
+            case NoMinutesException:
+                ShowError("Seus créditos acabaram", ex.Message + " Assine um plano em Configurações > Conta para continuar gravando.");
+                break;
+            case BackendUnauthorizedException or BackendSignInRequiredException:
+                ShowError("Entre na sua conta", "Entre na sua conta para gravar.");
+                break;
+            default:
+                ShowError("Sem conexão com o servidor", ex.Message);
+                break;
+        }
+    }
+
     /// <summary>Settles what this session cost.</summary>
     private async Task FinishUsageAsync(TimeSpan audio)
     {
