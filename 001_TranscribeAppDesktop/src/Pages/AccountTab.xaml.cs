@@ -134,7 +134,7 @@ public partial class AccountTab : WinUserControl
 
     private async Task OpenBillingAsync(Func<BackendClient, Task<Uri>> page, Button? button)
     {
-        var client = _app.BackendClient;
+        var client = _app.Backend;
         // With no backend client, the click does nothing.
         if (client is null) return;
         if (button is not null) button.IsEnabled = false;

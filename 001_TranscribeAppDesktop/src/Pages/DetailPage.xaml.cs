@@ -41,7 +41,7 @@ public partial class DetailPage : UserControl
         // stay in step.
         _vm.Player.PropertyChanged += (_, e) =>
         {
-            if (e.PropertyName == nameof(AudioPlayerService.ActivePartId))
+            if (e.PropertyName == nameof(AudioPlayback.ActivePartId))
             {
                 ScrollToActive();
             }

@@ -39,6 +39,8 @@ public partial class ScribePage : UserControl
 
     private void OnDiscard(object sender, RoutedEventArgs e) => DiscardPopup.IsOpen = true;
 
+    private void OnContinue(object sender, RoutedEventArgs e) => _vm.Continue();
+
     private void OnDiscardCancel(object sender, RoutedEventArgs e) => DiscardPopup.IsOpen = false;
 
     private async void OnDiscardConfirm(object sender, RoutedEventArgs e)

@@ -1,3 +1,5 @@
+using System.IO;
+using System.Net.Http;
 using TranscribeApp.Core;
 using TranscribeApp.Core.Backend;
 using TranscribeApp.Core.Data;

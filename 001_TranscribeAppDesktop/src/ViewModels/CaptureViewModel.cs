@@ -13,9 +13,7 @@ using TranscribeApp.Core.Audio;
 using TranscribeApp.Core.Backend;
 using TranscribeApp.Core.Capture;
 using TranscribeApp.Core.Data;
-using TranscribeApp.Core.Export;
 using TranscribeApp.Core.Foundry;
-using TranscribeApp.Core.Speech;
 using TranscribeApp.Desktop.Controls;
 using TranscribeApp.Desktop.Services;
 
@@ -256,7 +254,7 @@ public abstract partial class CaptureViewModel : ObservableObject
     {
         switch (_session?.State)
         {
-            case null or SessionState.Finished or SessionState.Discarded:
+            case null or SessionState.Saved or SessionState.Discarded:
                 await StartAsync();
                 break;
 
@@ -508,7 +506,7 @@ public abstract partial class CaptureViewModel : ObservableObject
         IAudioSource source;
         try
         {
-            var microphone = App.Settings.Get<string>("mic_device");
+            var microphone = App.Settings.Get<string?>("mic_device", null);
             // A plain dictation opens the microphone and nothing else. A meeting opens both,
             // because the whole point of a meeting is what the other side said.
             source = IsMeetingMode
@@ -582,7 +580,7 @@ public abstract partial class CaptureViewModel : ObservableObject
                 ShowError("Seus créditos estão acabando",
                           "A gravação para sozinha em menos de 1 minuto.");
                 break;
-            case LimitStep.Stop:
+            case LimitStep.Reached:
                 // Stopped, not discarded: what was recorded can still be saved.
                 _session.Stop();
                 ShowError("Seus créditos acabaram", "A gravação parou. Salve ou descarte o que foi gravado.");

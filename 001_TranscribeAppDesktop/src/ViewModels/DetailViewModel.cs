@@ -121,6 +121,7 @@ public sealed partial class DetailViewModel : ObservableObject
                 _detail.Segments.Count(s => s.SpeakerId == sp.Id)));
         }
 
+        var playable = LoadAudio(r);
         Segments.Clear();
         var translationBySource = _detail.TranslationBySource;
         // ToDictionary throws on duplicate segment ids; the byId lookups below also assume every
@@ -133,18 +134,16 @@ public sealed partial class DetailViewModel : ObservableObject
             // grouped.
             var parts = block.SegmentIds.Select(id => byId[id])
                 .Where(p => p.Text.Trim().Length > 0)
-                .Select(p => new TextPart(p.Id, p.Text)).ToList();
+                .Select(p => new TextPart(p.Id, p.Text, playable.Contains(p.Id))).ToList();
             Segments.Add(new SegmentItem(
                 block.SpeakerId is null ? "" : speakerNames.GetValueOrDefault(block.SpeakerId, ""),
                 block.SpeakerId is null ? 1 : speakerIds.IndexOf(block.SpeakerId) + 1,
                 Format.Clock(block.StartMs),
                 block.Text,
-                block.Pass == "live" ? SegmentKind.Provisional : SegmentKind.Final,
+                block.Pass == "live" ? SegmentKind.Live : SegmentKind.Final,
                 translatedId, Languages.NameOf(translationLanguage),
                 parts));
         }
-
-        LoadAudio(r);
 
         HasSegments = Segments.Count > 0;
         HasTranslations = Segments.Any(s => s.Translation.Length > 0);
@@ -232,7 +231,8 @@ public sealed partial class DetailViewModel : ObservableObject
         _app.DeleteRecording(Id);
     }
 
-    private void LoadAudio(Recording r)
+    /// <summary>Loads the audio and returns the ids of the parts the player can play.</summary>
+    private IReadOnlySet<string> LoadAudio(Recording r)
     {
         // Only final-pass original-channel segments with both timestamps and non-blank text become
         // playable, ordered by start time; live or translated segments are never playable.
@@ -245,7 +245,7 @@ public sealed partial class DetailViewModel : ObservableObject
         var audioPath = r.AudioPath is null ? null : _app.Paths.AudioFile(r.AudioPath);
         HasAudio = audioPath is not null && File.Exists(audioPath);
         if (!HasAudio)
-            return;
+            return new HashSet<string>();
 
         // The player is loaded once per view model; later reloads only swap the playable parts so
         // playback position and state survive a rename, merge or retry.
@@ -259,6 +259,7 @@ public sealed partial class DetailViewModel : ObservableObject
             // A missing duration is passed as 0 seconds; DurationMs 90000 becomes 90.0.
             Player.Load(audioPath!, (r.DurationMs ?? 0) / 1000.0, parts);
         }
+        return parts.Select(p => p.Id).ToHashSet();
     }
 
     private void UpdatePanel()

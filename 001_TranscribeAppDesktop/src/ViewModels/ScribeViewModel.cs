@@ -19,7 +19,7 @@ public sealed class ScribeViewModel : CaptureViewModel
     {
         IsCapturing = true;
         IsStopped = stopped;
-        RecordState = stopped ? Controls.RecordState.Stopped : Controls.RecordState.Recording;
+        RecordState = stopped ? Controls.RecordState.Paused : Controls.RecordState.Recording;
         Elapsed = "3:12";
         Level = 0.4;
         LiveLines.Clear();

@@ -252,7 +252,7 @@ public sealed partial class TranslatorViewModel : CaptureViewModel
         IsCapturing = true;
         // The demo sets the capture state directly, with a fixed elapsed time and level, so the
         // screen looks live without an engine.
-        RecordState = stopped ? Controls.RecordState.Stopped : Controls.RecordState.Recording;
+        RecordState = stopped ? Controls.RecordState.Paused : Controls.RecordState.Recording;
         IsStopped = stopped;
         Elapsed = "1:24";
         Level = 0.45;
