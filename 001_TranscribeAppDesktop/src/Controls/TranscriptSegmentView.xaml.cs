@@ -145,8 +145,8 @@ public partial class TranscriptSegmentView : UserControl
     private readonly Dictionary<string, Run> _runs = new();
     private bool _hover;
 
-    // One frozen effect shared by every view.
-    private static readonly BlurEffect Blur = Frozen(new BlurEffect { Radius = 7 });
+    // One frozen effect shared by every view, and by the Traduzir page's LiveTranscriptView.
+    internal static readonly BlurEffect Blur = Frozen(new BlurEffect { Radius = 7 });
 
     public TranscriptSegmentView()
     {

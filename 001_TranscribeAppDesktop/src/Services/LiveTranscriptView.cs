@@ -1,7 +1,7 @@
 using System.Collections;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media.Effects;
+using TranscribeApp.Desktop.Controls;
 using TranscribeApp.Desktop.ViewModels;
 
 namespace TranscribeApp.Desktop.Services;
@@ -16,8 +16,6 @@ public sealed class LiveTranscriptView : ItemsControl
     public static readonly DependencyProperty MessagesSourceProperty = DependencyProperty.Register(
         nameof(MessagesSource), typeof(IEnumerable), typeof(LiveTranscriptView),
         new PropertyMetadata(null, (d, e) => ((LiveTranscriptView)d).ItemsSource = (IEnumerable?)e.NewValue));
-
-    private static readonly BlurEffect Blur = Frozen(new BlurEffect { Radius = 7 });
 
     public IEnumerable? MessagesSource
     {
@@ -47,15 +45,9 @@ public sealed class LiveTranscriptView : ItemsControl
         text.SetResourceReference(TextBlock.ForegroundProperty, line.IsFinal ? "Brush.Text" : "Brush.TextMuted");
         panel.Children.Add(text);
         if (!line.Hidden) return;
-        text.Effect = Blur;
+        text.Effect = TranscriptSegmentView.Blur;
         text.ToolTip = "Passe o mouse para ver a tradução";
         panel.MouseEnter += (_, _) => text.Effect = null;
-        panel.MouseLeave += (_, _) => text.Effect = Blur;
-    }
-
-    private static BlurEffect Frozen(BlurEffect e)
-    {
-        e.Freeze();
-        return e;
+        panel.MouseLeave += (_, _) => text.Effect = TranscriptSegmentView.Blur;
     }
 }
