@@ -1,9 +1,10 @@
 // Stand-in for the Azure Speech SDK (NuGet package Microsoft.CognitiveServices.Speech), which no
 // registry reachable here serves. It holds only the types and members that the library's live
-// engines call. It talks to no service: the push stream keeps what is written to it, the configs
-// keep what is set on them, and the recognizers start, stop and end their session, but they
-// recognize no speech and raise no results. Where the real package can be had, it takes this
-// project's place.
+// engines call. It reaches no service: the push stream counts what is written to it (it keeps no
+// audio) and marks its end, the configs keep what is set on them, and a recognizer started with a
+// token cancels the way the real SDK does when it can't connect (without a token, with an
+// authentication error); it recognizes no speech and raises no results. Where the real package
+// can be had, it takes this project's place.
 using Microsoft.CognitiveServices.Speech.Audio;
 
 namespace Microsoft.CognitiveServices.Speech
@@ -96,9 +97,9 @@ namespace Microsoft.CognitiveServices.Speech
     }
 
     /// <summary>
-    /// One recognition session over an audio config. Starting without a token cancels with an
-    /// authentication error; otherwise the session runs until it is stopped or its push stream
-    /// is closed, and then raises SessionStopped once.
+    /// One recognition session over an audio config. No speech service is reachable, so starting
+    /// cancels: without a token with an authentication error; with one, the session is cancelled
+    /// with a connection failure and raises SessionStopped once.
     /// </summary>
     public abstract class Recognizer : IDisposable
     {
@@ -126,9 +127,11 @@ namespace Microsoft.CognitiveServices.Speech
                     CancellationErrorCode.AuthenticationFailure, "No authorization token was given."));
                 return;
             }
+            // The session opens, can't connect, is cancelled and ends, as the real SDK reports it.
             lock (_lock) _session ??= Guid.NewGuid().ToString("N");
-            // A stream closed before the start ends the session at once.
-            if (_audio.Stream.IsClosed) EndSession();
+            RaiseCanceled(new CancellationEventArgs(CancellationReason.Error,
+                CancellationErrorCode.ConnectionFailure, "No speech service is reachable from this stand-in."));
+            EndSession();
         });
 
         private protected Task StopAsync() => Task.Run(EndSession);
@@ -172,30 +175,31 @@ namespace Microsoft.CognitiveServices.Speech.Audio
         public abstract void Dispose();
     }
 
-    /// <summary>Audio pushed in by the caller and kept until it is disposed; Close marks its end.</summary>
+    /// <summary>Audio pushed in by the caller, counted and not kept; Close marks its end.</summary>
     public sealed class PushAudioInputStream : AudioInputStream
     {
-        private readonly MemoryStream _data = new();
+        private readonly object _lock = new();
+        private bool _disposed;
 
         internal PushAudioInputStream(AudioStreamFormat format) => Format = format;
 
         public AudioStreamFormat Format { get; }
-        public long Length { get { lock (_data) return _data.Length; } }
+        public long Length { get { lock (_lock) return field; } private set; }
         internal bool IsClosed { get; private set; }
         internal event Action? Closed;
 
         public void Write(byte[] dataBuffer, int size)
         {
-            lock (_data)
+            lock (_lock)
             {
-                ObjectDisposedException.ThrowIf(!_data.CanWrite, this);
-                if (!IsClosed) _data.Write(dataBuffer, 0, size);
+                ObjectDisposedException.ThrowIf(_disposed, this);
+                if (!IsClosed) Length += size;
             }
         }
 
         public void Close()
         {
-            lock (_data)
+            lock (_lock)
             {
                 if (IsClosed) return;
                 IsClosed = true;
@@ -205,7 +209,7 @@ namespace Microsoft.CognitiveServices.Speech.Audio
 
         public override void Dispose()
         {
-            lock (_data) _data.Dispose();
+            lock (_lock) _disposed = true;
         }
     }
 

@@ -17,19 +17,20 @@ public sealed class AudioTests : IDisposable
         using (var pipeline = new AudioPipeline(48_000, wav))
         {
             pipeline.Pcm16k += bytes => pcm += bytes.Length;
-            var second = Enumerable.Range(0, 48_000).Select(i => 0.5f * MathF.Sin(2 * MathF.PI * 440 * i / 48_000)).ToArray();
-            for (var at = 0; at < second.Length; at += 480)
-                pipeline.Push(second[at..(at + 480)], 480);
+            // 500 frames is not a whole number of 16 kHz samples: the length must not drift.
+            var seconds = Enumerable.Range(0, 480_000).Select(i => 0.5f * MathF.Sin(2 * MathF.PI * 440 * i / 48_000)).ToArray();
+            for (var at = 0; at < seconds.Length; at += 500)
+                pipeline.Push(seconds[at..(at + 500)], 500);
             pipeline.Close();
-            Assert.Equal(1.0, pipeline.Duration.TotalSeconds, 0.01);
+            Assert.InRange(pipeline.Duration.TotalSeconds * 16_000, 159_999, 160_000);
         }
 
         using var reader = new WaveFileReader(wav);
         Assert.Equal((16_000, 16, 1), (reader.WaveFormat.SampleRate, reader.WaveFormat.BitsPerSample, reader.WaveFormat.Channels));
-        Assert.Equal(1.0, reader.TotalTime.TotalSeconds, 0.01);
+        Assert.InRange(reader.SampleCount, 159_999, 160_000);
         Assert.Equal(reader.Length, pcm);
         var energy = AudioFiles.Energy100ms(wav);
-        Assert.Equal(10, energy.Length);
+        Assert.Equal(100, energy.Length);
         Assert.All(energy.Skip(1), e => Assert.Equal(0.35, e, 0.02));
     }
 

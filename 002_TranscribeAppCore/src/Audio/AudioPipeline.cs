@@ -18,6 +18,7 @@ public sealed class AudioPipeline : IDisposable
     private readonly WdlResampler? _resampler;
     private WaveFileWriter? _wav;
     private long _written;
+    private long _inTotal, _outTotal;
     private float[] _out = [];
 
     public AudioPipeline(int sampleRate, string workingWavPath)
@@ -86,9 +87,12 @@ public sealed class AudioPipeline : IDisposable
         }
         var needed = Math.Min(count, _resampler.ResamplePrepare(count, 1, out var input, out var at));
         Array.Copy(samples, 0, input, at, needed);
-        var room = (int)((long)count * Rate / _sourceRate) + 64;
+        // No more out than the input so far supports, so the output keeps the input's length.
+        _inTotal += needed;
+        var room = (int)(_inTotal * Rate / _sourceRate - _outTotal);
         if (_out.Length < room) _out = new float[room];
         frames = _resampler.ResampleOut(_out, 0, needed, room, 1);
+        _outTotal += frames;
         return _out;
     }
 
