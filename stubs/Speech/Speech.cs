@@ -103,16 +103,7 @@ namespace Microsoft.CognitiveServices.Speech
     /// </summary>
     public abstract class Recognizer : IDisposable
     {
-        private readonly AudioConfig _audio;
-        private readonly object _lock = new();
-        private string? _session;
-
-        private protected Recognizer(string authorizationToken, AudioConfig audio)
-        {
-            AuthorizationToken = authorizationToken;
-            _audio = audio;
-            _audio.Stream.Closed += EndSession;
-        }
+        private protected Recognizer(string authorizationToken) => AuthorizationToken = authorizationToken;
 
         public string AuthorizationToken { get; set; }
         internal List<string> Phrases { get; } = [];
@@ -128,28 +119,17 @@ namespace Microsoft.CognitiveServices.Speech
                 return;
             }
             // The session opens, can't connect, is cancelled and ends, as the real SDK reports it.
-            lock (_lock) _session ??= Guid.NewGuid().ToString("N");
             RaiseCanceled(new CancellationEventArgs(CancellationReason.Error,
                 CancellationErrorCode.ConnectionFailure, "No speech service is reachable from this stand-in."));
-            EndSession();
+            SessionStopped?.Invoke(this, new SessionEventArgs(Guid.NewGuid().ToString("N")));
         });
 
-        private protected Task StopAsync() => Task.Run(EndSession);
+        // The session has already ended at the start.
+        private protected Task StopAsync() => Task.CompletedTask;
 
         private protected abstract void RaiseCanceled(CancellationEventArgs e);
 
-        private void EndSession()
-        {
-            string? session;
-            lock (_lock) (session, _session) = (_session, null);
-            if (session is not null) SessionStopped?.Invoke(this, new SessionEventArgs(session));
-        }
-
-        public void Dispose()
-        {
-            _audio.Stream.Closed -= EndSession;
-            EndSession();
-        }
+        public void Dispose() { }
     }
 }
 
@@ -186,7 +166,6 @@ namespace Microsoft.CognitiveServices.Speech.Audio
         public AudioStreamFormat Format { get; }
         public long Length { get { lock (_lock) return field; } private set; }
         internal bool IsClosed { get; private set; }
-        internal event Action? Closed;
 
         public void Write(byte[] dataBuffer, int size)
         {
@@ -199,12 +178,7 @@ namespace Microsoft.CognitiveServices.Speech.Audio
 
         public void Close()
         {
-            lock (_lock)
-            {
-                if (IsClosed) return;
-                IsClosed = true;
-            }
-            Closed?.Invoke();
+            lock (_lock) IsClosed = true;
         }
 
         public override void Dispose()
@@ -215,12 +189,9 @@ namespace Microsoft.CognitiveServices.Speech.Audio
 
     public sealed class AudioConfig : IDisposable
     {
-        private AudioConfig(PushAudioInputStream stream) => Stream = stream;
+        private AudioConfig() { }
 
-        public static AudioConfig FromStreamInput(AudioInputStream audioStream)
-            => new((PushAudioInputStream)audioStream);
-
-        internal PushAudioInputStream Stream { get; }
+        public static AudioConfig FromStreamInput(AudioInputStream audioStream) => new();
 
         public void Dispose() { }
     }
@@ -245,10 +216,12 @@ namespace Microsoft.CognitiveServices.Speech.Transcription
     public sealed class ConversationTranscriptionCanceledEventArgs(CancellationEventArgs e)
         : CancellationEventArgs(e.Reason, e.ErrorCode, e.ErrorDetails);
 
-    public sealed class ConversationTranscriber(SpeechConfig config, AudioConfig audio)
-        : Recognizer(config.AuthorizationToken, audio)
+    public sealed class ConversationTranscriber : Recognizer
     {
-        public SpeechConfig Config { get; } = config;
+        public ConversationTranscriber(SpeechConfig config, AudioConfig audio)
+            : base(config.AuthorizationToken) => Config = config;
+
+        public SpeechConfig Config { get; }
 
 #pragma warning disable CS0067 // results come only from a real service
         public event EventHandler<ConversationTranscriptionEventArgs>? Transcribing;
@@ -303,7 +276,7 @@ namespace Microsoft.CognitiveServices.Speech.Translation
             : this(config, null, audio) { }
 
         public TranslationRecognizer(SpeechTranslationConfig config, AutoDetectSourceLanguageConfig? languages, AudioConfig audio)
-            : base(config.AuthorizationToken, audio) => (Config, Languages) = (config, languages);
+            : base(config.AuthorizationToken) => (Config, Languages) = (config, languages);
 
         public SpeechTranslationConfig Config { get; }
         public AutoDetectSourceLanguageConfig? Languages { get; }

@@ -18,7 +18,7 @@ public sealed class AudioPipeline : IDisposable
     private readonly WdlResampler? _resampler;
     private WaveFileWriter? _wav;
     private long _written;
-    private long _inTotal, _outTotal;
+    private long _inTotal;
     private float[] _out = [];
 
     public AudioPipeline(int sampleRate, string workingWavPath)
@@ -89,10 +89,9 @@ public sealed class AudioPipeline : IDisposable
         Array.Copy(samples, 0, input, at, needed);
         // No more out than the input so far supports, so the output keeps the input's length.
         _inTotal += needed;
-        var room = (int)(_inTotal * Rate / _sourceRate - _outTotal);
+        var room = (int)(_inTotal * Rate / _sourceRate - _written);
         if (_out.Length < room) _out = new float[room];
         frames = _resampler.ResampleOut(_out, 0, needed, room, 1);
-        _outTotal += frames;
         return _out;
     }
 
