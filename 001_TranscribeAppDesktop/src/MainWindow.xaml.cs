@@ -308,7 +308,7 @@ public partial class MainWindow : Window
                 enter.Click += async (_, _) =>
                 {
                     // The button stays disabled to block repeated sign-in attempts. It is never
-                    // re-enabled, because the page is rebuilt right after.
+                    // re-enabled, because the page is rebuilt right after or on the next visit.
                     enter.IsEnabled = false;
                     try { await backend.SignInAsync(provider); }
                     catch (Exception ex) { MessageBox.Show(ex.Message, "Não deu para entrar", MessageBoxButton.OK, MessageBoxImage.Warning); }
@@ -316,8 +316,8 @@ public partial class MainWindow : Window
                     // whatever state the token store ended in.
                     await _app.RefreshAccountAsync();
                     // The panel's texts and buttons were captured at build time, so it is rebuilt
-                    // to show the new sign-in state.
-                    Page.Content = SettingsPage();
+                    // to show the new sign-in state, unless another section was picked meanwhile.
+                    if (NavBottom.SelectedItem is ListBoxItem { Tag: "settings" }) Page.Content = SettingsPage();
                 };
                 row.Children.Add(enter);
             }
@@ -328,7 +328,7 @@ public partial class MainWindow : Window
                 {
                     await backend.SignOutAsync();
                     await _app.RefreshAccountAsync();
-                    Page.Content = SettingsPage();
+                    if (NavBottom.SelectedItem is ListBoxItem { Tag: "settings" }) Page.Content = SettingsPage();
                 };
                 row.Children.Add(out_);
             }
@@ -354,7 +354,7 @@ public partial class MainWindow : Window
                 // the token can start.
                 try { await t.SignInAsync(); _app.Worker.Kick(); }
                 catch (Exception ex) { MessageBox.Show(ex.Message, "Não deu para entrar", MessageBoxButton.OK, MessageBoxImage.Warning); }
-                Page.Content = SettingsPage();
+                if (NavBottom.SelectedItem is ListBoxItem { Tag: "settings" }) Page.Content = SettingsPage();
             };
             row.Children.Add(signIn);
             if (t.Account is not null)

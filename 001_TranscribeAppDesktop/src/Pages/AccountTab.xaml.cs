@@ -59,12 +59,16 @@ public partial class AccountTab : WinUserControl
         EmailText.Visibility = email is null || email == name ? Visibility.Collapsed : Visibility.Visible;
         MethodText.Text = provider?.SignInMethod is { } method ? $"Conectado com {method}" : "";
 
-        // Without an account, only the header and Problem are updated; the other fields keep
-        // whatever they showed before.
+        // Without an account, only the header and Problem say anything: the plan, the numbers,
+        // the bar and the cards of an account shown before are cleared.
         if (account is null)
         {
             Problem.Text = _app.AccountProblem ?? "Carregando a sua conta…";
             Problem.Visibility = Visibility.Visible;
+            PlanText.Text = RemainingText.Text = IncludedText.Text = UsedText.Text = RenewText.Text = "";
+            LiveText.Text = TranslateText.Text = BalanceNote.Text = "";
+            UpgradeCard.Visibility = ManageCard.Visibility = Visibility.Collapsed;
+            System.Windows.Data.BindingOperations.ClearBinding(UsedBar, FrameworkElement.WidthProperty);
             return;
         }
         Problem.Visibility = Visibility.Collapsed;
@@ -98,6 +102,7 @@ public partial class AccountTab : WinUserControl
 
         LiveText.Text = Duration(account.RemainingLiveSeconds);
         TranslateText.Text = Duration(account.RemainingTranslateSeconds);
+        BalanceNote.Text = "";
         // Premium ilimitado: os números deixam de fazer sentido. Resumo, tarefa e
         // pergunta também nunca tiveram limite, com ou sem plano.
         if (account.Unlimited)

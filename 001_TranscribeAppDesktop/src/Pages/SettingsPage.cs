@@ -108,8 +108,12 @@ public partial class SettingsPage
     /// counts as allowed.
     /// </summary>
     internal static bool Denied(string path)
-        => string.Equals(Microsoft.Win32.Registry.CurrentUser.OpenSubKey(path)?.GetValue("Value") as string, "Deny", StringComparison.OrdinalIgnoreCase)
-        || string.Equals(Microsoft.Win32.Registry.LocalMachine.OpenSubKey(path)?.GetValue("Value") as string, "Deny", StringComparison.OrdinalIgnoreCase);
+    {
+        using var user = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(path);
+        using var machine = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(path);
+        return string.Equals(user?.GetValue("Value") as string, "Deny", StringComparison.OrdinalIgnoreCase)
+            || string.Equals(machine?.GetValue("Value") as string, "Deny", StringComparison.OrdinalIgnoreCase);
+    }
 
     void OnOpenMicPrivacy(object sender, RoutedEventArgs e)
         => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("ms-settings:privacy-microphone") { UseShellExecute = true });
@@ -216,7 +220,10 @@ public partial class SettingsPage
     }
 
     static bool StartsWithWindows()
-        => Microsoft.Win32.Registry.CurrentUser.OpenSubKey(RunKey)?.GetValue(RunValue) is string;
+    {
+        using var run = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(RunKey);
+        return run?.GetValue(RunValue) is string;
+    }
 
     void OnStartupToggle(object sender, RoutedEventArgs e)
     {

@@ -95,13 +95,14 @@ public partial class WelcomePage : UserControl
 
     private void OnEmailKey(object sender, KeyEventArgs e)
     {
-        if (e.Key == Key.Enter)
+        // While a step runs, its button is disabled, and Enter in either box waits for it too.
+        if (e.Key == Key.Enter && SendCodeButton.IsEnabled)
             OnSendCode(sender, e);
     }
 
     private void OnCodeKey(object sender, KeyEventArgs e)
     {
-        if (e.Key == Key.Enter)
+        if (e.Key == Key.Enter && VerifyButton.IsEnabled)
             OnVerify(sender, e);
     }
 

@@ -54,7 +54,10 @@ public sealed class LocalServer
             if (await HealthyAsync(uri, ct)) return true;
 
             // Quem chama começa o mesmo ao mesmo tempo. Outro já subiu o que veio aqui.
-            if (Process.GetProcessesByName("TranscribeApp.Server").Length == 0)
+            // The Process objects are only looked at, so their handles are released at once.
+            var running = Process.GetProcessesByName("TranscribeApp.Server");
+            foreach (var process in running) process.Dispose();
+            if (running.Length == 0)
                 Process.Start(new ProcessStartInfo(Exe, "--urls " + uri.GetLeftPart(UriPartial.Authority))
                 {
                     WorkingDirectory = Folder,
@@ -62,7 +65,7 @@ public sealed class LocalServer
                     CreateNoWindow = true,
                     WindowStyle = ProcessWindowStyle.Hidden,
                     Environment = { ["ASPNETCORE_ENVIRONMENT"] = "Development" },
-                });
+                })?.Dispose();
 
             // Polls up to 30 times, 500 ms apart. That is about 15 s, plus up to 2 s per timed-out
             // check, before returning false.
