@@ -89,6 +89,22 @@ public sealed class ProcessingTests : IDisposable
     }
 
     [Fact]
+    public async Task A_translation_item_the_model_numbers_with_a_string_is_skipped_and_the_rest_kept()
+    {
+        var id = Saved(TranslateSpec.To("en", ["pt-BR"]));
+        _answer = (request, body) => body.Contains("Trechos:")
+            ? Chat("""[{"i": "1", "lang": "en", "t": "Good morning, everyone."}, {"i": 2, "lang": "en", "t": "Good morning!"}]""")
+            : Plays(request, body);
+
+        await _worker.DrainAsync();
+
+        var detail = _app.Store.GetDetail(id)!;
+        Assert.False(detail.TranslationBySource.ContainsKey(detail.Segments[0].Id));
+        Assert.Equal("Good morning!", detail.TranslationBySource[detail.Segments[1].Id].Text);
+        Assert.All(_app.Queue.ForRecording(id), j => Assert.Equal("done", j.Status));
+    }
+
+    [Fact]
     public async Task An_ai_action_is_answered_and_stored()
     {
         var id = Saved();

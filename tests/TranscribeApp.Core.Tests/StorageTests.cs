@@ -28,6 +28,18 @@ public sealed class StorageTests : IDisposable
     }
 
     [Fact]
+    public void A_migration_that_fails_partway_leaves_none_of_it_and_runs_whole_the_next_time()
+    {
+        var db = new Database(Path.Combine(_app.Paths.Root, "partial.db"));
+        using (var connection = db.Open()) connection.Execute("CREATE TABLE tags (id TEXT)");
+
+        Assert.Throws<Microsoft.Data.Sqlite.SqliteException>(() => db.Migrate());
+
+        using (var connection = db.Open()) connection.Execute("DROP TABLE tags");
+        Assert.Equal(1, db.Migrate());
+    }
+
+    [Fact]
     public void A_recording_is_listed_found_by_title_and_by_spoken_word_and_shown_in_detail()
     {
         var id = SavedTranslation();

@@ -60,10 +60,13 @@ public sealed class Database
             if (next <= version) continue;
             using var stream = assembly.GetManifestResourceStream(name)!;
             using var reader = new StreamReader(stream);
-            // Each script and its version bump run without a transaction, so a failed script
-            // leaves user_version at the last success and it is retried next time.
-            connection.Execute(reader.ReadToEnd(), transaction: null);
-            connection.Execute("PRAGMA user_version = " + next, transaction: null);
+            // Each script and its version bump run in one transaction, so a script that fails
+            // partway leaves none of its statements behind, user_version stays at the last
+            // success, and the whole script is retried next time.
+            using var transaction = connection.BeginTransaction();
+            connection.Execute(reader.ReadToEnd(), transaction: transaction);
+            connection.Execute("PRAGMA user_version = " + next, transaction: transaction);
+            transaction.Commit();
             applied++;
         }
         return applied;

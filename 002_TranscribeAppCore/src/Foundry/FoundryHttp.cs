@@ -71,8 +71,9 @@ public sealed class FoundryHttp
         };
         var content = body.ToJsonString();
         var doc = await SendAsync(new FoundryCall.Chat(), new StringContent(content, Encoding.UTF8, "application/json"), ct);
-        // Only the first choice is read; a missing path is treated the same as empty text.
-        var text = doc["choices"]?[0]?["message"]?["content"]?.GetValue<string>();
+        // Only the first choice is read; a missing path or an empty choices array is treated the
+        // same as empty text.
+        var text = (doc["choices"] as JsonArray)?.FirstOrDefault()?["message"]?["content"]?.GetValue<string>();
         if (string.IsNullOrWhiteSpace(text))
             throw new FoundryException("O modelo respondeu vazio.", null, true);
         return text.Trim();
@@ -200,7 +201,8 @@ public sealed class FoundryHttp
                 throw FoundryException.FromResponse(response.StatusCode, text);
             // A body of the JSON literal null parses to null and is reported as an empty reply,
             // like a blank body.
-            return JsonNode.Parse(text) ?? throw new FoundryException("Resposta vazia do Azure.", null, true);
+            return (string.IsNullOrWhiteSpace(text) ? null : JsonNode.Parse(text))
+                ?? throw new FoundryException("Resposta vazia do Azure.", null, true);
         }
     }
 }

@@ -18,7 +18,9 @@ public sealed class TokenProvider(FoundryOptions options, string authDir, bool a
     private static readonly TokenRequestContext Scope = new(["https://cognitiveservices.azure.com/.default"]);
     private readonly SemaphoreSlim _gate = new(1, 1);
     private readonly string _recordPath = Path.Combine(authDir, "account.json");
-    private AccessToken? _cached;
+    // A new box for each token: a reader takes the whole box at once, so its token and expiry
+    // always belong together.
+    private System.Runtime.CompilerServices.StrongBox<AccessToken>? _cached;
     private AuthenticationRecord? _record;
     private bool _recordLoaded;
 
@@ -35,16 +37,17 @@ public sealed class TokenProvider(FoundryOptions options, string authDir, bool a
     {
         // Fast path without the lock; a token within 5 minutes of expiry counts as expired, so
         // callers never get one that dies mid-use.
-        if (_cached is { ExpiresOn: var exp } && exp > DateTimeOffset.UtcNow.AddMinutes(5)) return _cached.Value.Token;
+        if (_cached is { } cached && cached.Value.ExpiresOn > DateTimeOffset.UtcNow.AddMinutes(5)) return cached.Value.Token;
 
         await _gate.WaitAsync(ct);
         try
         {
             // Rechecked under the gate so concurrent callers trigger only one acquisition.
-            if (_cached is { ExpiresOn: var current } && current > DateTimeOffset.UtcNow.AddMinutes(5)) return _cached.Value.Token;
-            _cached = await AcquireSilentlyAsync(ct);
+            if (_cached is { } current && current.Value.ExpiresOn > DateTimeOffset.UtcNow.AddMinutes(5)) return current.Value.Token;
+            var token = await AcquireSilentlyAsync(ct);
+            _cached = new(token);
             SetNeedsSignIn(false);
-            return _cached.Value.Token;
+            return token.Token;
         }
         catch (SignInRequiredException)
         {
@@ -70,7 +73,7 @@ public sealed class TokenProvider(FoundryOptions options, string authDir, bool a
         _recordLoaded = true;
         // Fetches the first token right after sign-in so the next GetTokenAsync needs no round
         // trip.
-        _cached = await Browser(record).GetTokenAsync(Scope, ct);
+        _cached = new(await Browser(record).GetTokenAsync(Scope, ct));
         SetNeedsSignIn(false);
         Changed?.Invoke();
     }

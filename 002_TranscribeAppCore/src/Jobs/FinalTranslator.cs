@@ -91,13 +91,14 @@ public sealed class FinalTranslator(RecordingStore store, FoundryHttp foundry)
         JsonArray? array;
         try { array = JsonNode.Parse(reply[start..(end + 1)]) as JsonArray; }
         catch (global::System.Text.Json.JsonException) { yield break; }
-        // A root that isn't an array yields nothing. Items missing fields come out as 0 or empty
-        // and are filtered by the caller.
+        // A root that isn't an array yields nothing. Items that aren't objects, and fields that
+        // are missing or of another kind ("i": "1", "i": 1.5, "t": 3), come out as 0 or empty and
+        // are filtered by the caller.
         foreach (JsonNode? item in array ?? new JsonArray())
         {
-            int number = item?["i"]?.GetValue<int>() ?? 0;
-            string lang = item?["lang"]?.GetValue<string>() ?? "";
-            string text = item?["t"]?.GetValue<string>()?.Trim() ?? "";
+            int number = (item as JsonObject)?["i"] is JsonValue i && i.TryGetValue(out int n) ? n : 0;
+            string lang = (item as JsonObject)?["lang"] is JsonValue l && l.TryGetValue(out string? code) ? code : "";
+            string text = (item as JsonObject)?["t"] is JsonValue t && t.TryGetValue(out string? said) ? said.Trim() : "";
             yield return (number, lang, text);
         }
     }
