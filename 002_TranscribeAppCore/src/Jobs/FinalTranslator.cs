@@ -96,9 +96,10 @@ public sealed class FinalTranslator(RecordingStore store, FoundryHttp foundry)
         // are filtered by the caller.
         foreach (JsonNode? item in array ?? new JsonArray())
         {
-            int number = (item as JsonObject)?["i"] is JsonValue i && i.TryGetValue(out int n) ? n : 0;
-            string lang = (item as JsonObject)?["lang"] is JsonValue l && l.TryGetValue(out string? code) ? code : "";
-            string text = (item as JsonObject)?["t"] is JsonValue t && t.TryGetValue(out string? said) ? said.Trim() : "";
+            JsonObject? fields = item as JsonObject;
+            int number = fields?["i"] is JsonValue i && i.TryGetValue(out int n) ? n : 0;
+            string lang = fields?["lang"] is JsonValue l && l.TryGetValue(out string? code) ? code : "";
+            string text = fields?["t"] is JsonValue t && t.TryGetValue(out string? said) ? said.Trim() : "";
             yield return (number, lang, text);
         }
     }
