@@ -49,7 +49,7 @@ public sealed class RecordingSession(
     /// <summary>O motor e o áudio sobem ao mesmo tempo.</summary>
     public async Task StartAsync(CancellationToken ct = default)
     {
-        _recording = store.CreateRecording(_translate is null ? "transcribe" : "translate", "mic", _context, _translate);
+        _recording = store.CreateRecording(_translate is null ? RecordingKind.Transcribe : RecordingKind.Translate, "mic", _context, _translate);
         _pipeline = new AudioPipeline(_source.SampleRate, paths.WorkingWav(_recording.Id));
         _pipeline.Level += OnLevel;
         _source.Samples += _pipeline.Push;
@@ -178,7 +178,7 @@ public sealed class RecordingSession(
         // Duration is read after Close, so it covers every block the pipeline accepted. With 90 s
         // recorded, the stored length is 90000 ms.
         store.CompleteCapture(id, audioFile, (long)_pipeline.Duration.TotalMilliseconds, title);
-        jobs.Enqueue("finalize", id);
+        jobs.Enqueue(JobKind.Finalize, id);
         SetState(SessionState.Saved);
         return id;
     }

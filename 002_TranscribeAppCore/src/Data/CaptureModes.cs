@@ -1,6 +1,6 @@
 namespace TranscribeApp.Core.Data;
 
-// Values stored in recordings.CaptureMode. Named once so no call site compares raw strings and silently disagrees.
+// Values stored in the capture_mode setting (SettingsStore.CaptureMode). Named once so no call site compares raw strings and silently disagrees.
 public static class CaptureModes
 {
     /// <summary>This computer's voice and the other side of the call, mixed.</summary>

@@ -63,7 +63,7 @@ public sealed class JobQueue
         var next = giveUp ? job.NextRunAt : t + BackoffMs[Math.Clamp((int)job.Attempts - 1, 0, BackoffMs.Length - 1)];
         conn.Execute(
             "UPDATE jobs SET status = @status, last_error = @error, next_run_at = @next, updated_at = @t WHERE id = @id",
-            new { id, status = giveUp ? "failed" : "queued", error, next, t });
+            new { id, status = giveUp ? JobStatus.Failed : JobStatus.Queued, error, next, t });
         return giveUp;
     }
 

@@ -3,7 +3,7 @@ namespace TranscribeApp.Core.Data;
 public sealed class Recording
 {
     public string Id { get; set; } = "";
-    public string Kind { get; set; } = "transcribe";
+    public string Kind { get; set; } = RecordingKind.Transcribe;
     public string Source { get; set; } = "mic";
     public string Title { get; set; } = "";
     /// <summary>
@@ -12,7 +12,7 @@ public sealed class Recording
     /// </summary>
     public long TitleIsAuto { get; set; } = 1;
     public long? DurationMs { get; set; }
-    public string Status { get; set; } = "recording";
+    public string Status { get; set; } = RecordingStatus.Recording;
     public string? TranslateMode { get; set; }
     public string? TargetLang { get; set; }
     public string? PairLangA { get; set; }
@@ -63,7 +63,7 @@ public sealed class Segment
 {
     public string Id { get; set; } = "";
     public string RecordingId { get; set; } = "";
-    public string Pass { get; set; } = "live";               // live|batch
+    public string Pass { get; set; } = SegmentPass.Live;      // live|final
     /// <summary>
     /// Seq orders segments within a recording and pass; StartMs and EndMs may be null when no
     /// timing is known.
@@ -89,7 +89,7 @@ public sealed class AiAction
 {
     public string Id { get; set; } = "";
     public string RecordingId { get; set; } = "";
-    public string Type { get; set; } = "summary";   // "summary" | custom:<uuid>
+    public string Type { get; set; } = AiActionType.Summary;  // an AiActionType
     public string? Prompt { get; set; }                       // custom actions only
     public string Status { get; set; } = "queued";
     public string? Output { get; set; }
@@ -103,7 +103,7 @@ public sealed class AiAction
 public sealed class Job
 {
     public string Id { get; set; } = "";
-    public string Kind { get; set; } = "";            // batch_transcribe | ai_action
+    public string Kind { get; set; } = "";            // a JobKind
     public string RecordingId { get; set; } = "";
     public string? AiActionId { get; set; }
     public string Status { get; set; } = "queued";

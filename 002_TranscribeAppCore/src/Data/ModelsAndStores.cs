@@ -25,7 +25,7 @@ public sealed class TagStore(Database db)
         // INSERT OR IGNORE returns 0 rows on a conflict, so false means either blank input or a
         // row the table refused, such as a duplicate name if one is enforced.
         return conn.Execute("INSERT OR IGNORE INTO tags (id, name, created_at) VALUES (@id, @name, @now)",
-            new { id = Guid.CreateVersion7().ToString(), name, now = Time.NowMs }) == 1;
+            new { id = Ids.New(), name, now = Time.NowMs }) == 1;
     }
 
     public void Delete(string id)
@@ -61,7 +61,7 @@ public static class SegmentGrouping
             // Merging needs both sides final and a non-null speaker that matches, so an interim or
             // an unlabelled segment always opens its own block.
             bool merge = last is not null
-                         && s.Pass == "final" && last.Pass == "final"
+                         && s.Pass == SegmentPass.Final && last.Pass == SegmentPass.Final
                          && s.SpeakerId is not null && s.SpeakerId == last.SpeakerId;
             if (merge)
             {

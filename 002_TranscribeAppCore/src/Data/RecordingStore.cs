@@ -26,7 +26,7 @@ public sealed class RecordingStore
             Source = source,
             Context = context,
             LanguageHints = JsonSerializer.Serialize<IReadOnlyList<string>>(translate?.SpokenLocales ?? Array.Empty<string>()),
-            Status = source == "upload" ? "queued" : "recording",
+            Status = source == "upload" ? RecordingStatus.Queued : RecordingStatus.Recording,
             CreatedAt = now,
             UpdatedAt = now,
             TranslateMode = translate?.Mode,
@@ -48,8 +48,8 @@ public sealed class RecordingStore
     /// Reconstrói a configuração de tradução gravada junto com a gravação.
     public static TranslateSpec? SpecOf(Recording r) => r.TranslateMode switch
     {
-        "to" => TranslateSpec.To(r.TargetLang, JsonSerializer.Deserialize<string[]>(r.LanguageHints)),
-        "between" => TranslateSpec.Between(r.PairLangA, r.PairLangB),
+        TranslateSpec.ModeTo => TranslateSpec.To(r.TargetLang, JsonSerializer.Deserialize<string[]>(r.LanguageHints)),
+        TranslateSpec.ModeBetween => TranslateSpec.Between(r.PairLangA, r.PairLangB),
         _ => null,
     };
 
@@ -100,7 +100,7 @@ public sealed class RecordingStore
             // A translation is stored only when the spec yields a target and the engine returned
             // non-empty text for exactly that language; otherwise the segment stays untranslated.
             if (target is not null && seg.Translations.TryGetValue(target, out var translated) && translated.Length > 0)
-                InsertTranslation(cn, tx, recordingId, "live", i, id, target, translated, now);
+                InsertTranslation(cn, tx, recordingId, SegmentPass.Live, i, id, target, translated, now);
         }
         tx.Commit();
     }

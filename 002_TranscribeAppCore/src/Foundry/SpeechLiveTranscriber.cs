@@ -2,6 +2,7 @@ using System.Text.RegularExpressions;
 using Microsoft.CognitiveServices.Speech;
 using Microsoft.CognitiveServices.Speech.Audio;
 using Microsoft.CognitiveServices.Speech.Transcription;
+using TranscribeApp.Core.Audio;
 using TranscribeApp.Core.Capture;
 
 namespace TranscribeApp.Core.Foundry;
@@ -55,7 +56,7 @@ public sealed partial class SpeechLiveTranscriber : ILiveEngine, IAsyncDisposabl
         // Write must be given 16 kHz, 16-bit mono PCM to match this format; other audio will be
         // misread.
         _push = AudioInputStream.CreatePushStream(
-            AudioStreamFormat.GetWaveFormatPCM(16000, 16, 1));
+            AudioStreamFormat.GetWaveFormatPCM(AudioPipeline.Rate, 16, 1));
         _audio = AudioConfig.FromStreamInput(_push);
         _transcriber = new ConversationTranscriber(config, _audio);
 

@@ -4,6 +4,7 @@ using Microsoft.CognitiveServices.Speech;
 using Microsoft.CognitiveServices.Speech.Audio;
 using Microsoft.CognitiveServices.Speech.Translation;
 using Microsoft.CognitiveServices.Speech.Transcription;
+using TranscribeApp.Core.Audio;
 using TranscribeApp.Core.Capture;
 
 /// <summary>
@@ -43,7 +44,7 @@ public sealed class SpeechLiveTranslator(
         config.SetProperty(PropertyId.SpeechServiceConnection_LanguageIdMode, "Continuous");
         foreach (var locale in spec.Targets) config.AddTargetLanguage(locale);
 
-        _push = AudioInputStream.CreatePushStream(AudioStreamFormat.GetWaveFormatPCM(16000, 16, 1));
+        _push = AudioInputStream.CreatePushStream(AudioStreamFormat.GetWaveFormatPCM(AudioPipeline.Rate, 16, 1));
         _audio = AudioConfig.FromStreamInput(_push);
 
         // A single spoken locale is set directly; auto-detect accepts at most 10 candidates, so
@@ -95,7 +96,7 @@ public sealed class SpeechLiveTranslator(
         recognition.SpeechRecognitionLanguage = spec.SpokenLocales[0];
         recognition.SetProperty(PropertyId.SpeechServiceResponse_DiarizeIntermediateResults, "true");
 
-        _diarizerPush = AudioInputStream.CreatePushStream(AudioStreamFormat.GetWaveFormatPCM(16000, 16, 1));
+        _diarizerPush = AudioInputStream.CreatePushStream(AudioStreamFormat.GetWaveFormatPCM(AudioPipeline.Rate, 16, 1));
         _diarizerAudio = AudioConfig.FromStreamInput(_diarizerPush);
 
         _diarizer = new ConversationTranscriber(recognition, _diarizerAudio);

@@ -38,10 +38,10 @@ public sealed class FinalTranslator(RecordingStore store, FoundryHttp foundry)
     {
         RecordingDetail detail = _store.GetDetail(recordingId) ?? throw new InvalidOperationException("gravação não existe mais");
         TranslateSpec spec = RecordingStore.SpecOf(detail.Recording) ?? throw new InvalidOperationException("gravação não é do Translator");
-        List<Segment> segments = detail.Segments.Where(s => s.Pass == "final").ToList();
+        List<Segment> segments = detail.Segments.Where(s => s.Pass == SegmentPass.Final).ToList();
         // The allowed characters are the concatenated script samples of all targets. They are
         // empty when every target uses a script without a sample.
-        string allowed = string.Concat(spec.Targets.Select(t => ScriptSamples.GetValueOrDefault(t, "")));
+        string allowed = string.Concat(spec.Targets.Select(ScriptSample));
 
         var result = new List<SegmentTranslation>();
         // Numbering restarts at 1 in every batch, so a reply index maps to the segment's position
@@ -64,10 +64,10 @@ public sealed class FinalTranslator(RecordingStore store, FoundryHttp foundry)
         }
         // This replaces all final translations even when the result is empty, such as with no
         // final segments or unparseable replies.
-        _store.ReplaceTranslations(recordingId, "final", result);
+        _store.ReplaceTranslations(recordingId, SegmentPass.Final, result);
     }
 
-    static string Instruction(TranslateSpec spec) => spec.Mode == "to"
+    static string Instruction(TranslateSpec spec) => spec.Mode == TranslateSpec.ModeTo
         ? $$"""
             Traduza cada trecho numerado para {{Languages.NameOf(spec.Target!)}} (código "{{spec.Target}}").
             Se um trecho já estiver em {{Languages.NameOf(spec.Target!)}}, use "lang": "" e "t": "".

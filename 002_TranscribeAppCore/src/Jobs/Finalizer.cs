@@ -24,7 +24,7 @@ public sealed class Finalizer(RecordingStore store, FoundryHttp foundry, AppPath
     public async Task RunAsync(string recordingId, CancellationToken ct)
     {
         RecordingDetail detail = _store.GetDetail(recordingId) ?? throw new InvalidOperationException("gravação não existe mais");
-        _store.SetStatus(recordingId, "processing");
+        _store.SetStatus(recordingId, RecordingStatus.Processing);
         Recording rec = detail.Recording;
         string wav = _paths.WorkingWav(recordingId);
         string audio = _paths.AudioFile(rec.AudioPath ?? throw new InvalidOperationException("gravação sem áudio"));
@@ -127,7 +127,7 @@ public sealed class Finalizer(RecordingStore store, FoundryHttp foundry, AppPath
             .Select(g => g.OrderByDescending(s => s.End - s.Start).First())
             .Take(4)
             .Select(s => new KnownSpeaker(s.Speaker,
-                AudioFiles.WavSlice(wav, (long)(s.Start * 16_000), (long)(s.End * 16_000))))
+                AudioFiles.WavSlice(wav, (long)(s.Start * AudioPipeline.Rate), (long)(s.End * AudioPipeline.Rate))))
             .ToList();
     }
 

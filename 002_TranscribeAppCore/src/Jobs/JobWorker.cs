@@ -76,20 +76,20 @@ public sealed class JobWorker : IAsyncDisposable
         {
             switch (job.Kind)
             {
-                case "finalize":
+                case JobKind.Finalize:
                     RecordingChanged?.Invoke(job.RecordingId);
                     await _finalizer.RunAsync(job.RecordingId, ct);
                     var recording = _store.GetDetail(job.RecordingId)?.Recording;
                     // the translation waits for the final transcript (its source)
-                    if (recording is { Kind: "translate" })
-                        _queue.Enqueue("translate_final", job.RecordingId);
+                    if (recording is { Kind: RecordingKind.Translate })
+                        _queue.Enqueue(JobKind.TranslateFinal, job.RecordingId);
                     if (recording is { TitleIsAuto: 1 })
-                        _queue.Enqueue("title", job.RecordingId);
+                        _queue.Enqueue(JobKind.Title, job.RecordingId);
                     break;
-                case "translate_final":
+                case JobKind.TranslateFinal:
                     await _translator.RunAsync(job.RecordingId, ct);
                     break;
-                case "title":
+                case JobKind.Title:
                     if (_store.TranscriptForPrompt(job.RecordingId, 12_000) is { Length: > 0 } text)
                     {
                         var title = await _foundry.ChatAsync(
@@ -98,7 +98,7 @@ public sealed class JobWorker : IAsyncDisposable
                         _store.SetAutoTitle(job.RecordingId, title);
                     }
                     break;
-                case "ai_action":
+                case JobKind.AiAction:
                     await RunAiActionAsync(job, ct);
                     break;
                 default:
@@ -110,10 +110,10 @@ public sealed class JobWorker : IAsyncDisposable
         {
             var retry = ex is FoundryException { Retryable: true };
             var now_dead = _queue.Fail(job.Id, ex.Message, permanent: !retry);
-            if (job.Kind == "finalize")
-                _store.SetStatus(job.RecordingId, now_dead ? "failed" : "queued",
+            if (job.Kind == JobKind.Finalize)
+                _store.SetStatus(job.RecordingId, now_dead ? RecordingStatus.Failed : RecordingStatus.Queued,
                     now_dead ? ex.Message : ex.Message + " Tentando de novo em instantes.");
-            if (job.Kind == "ai_action" && job.AiActionId is { } aid)
+            if (job.Kind == JobKind.AiAction && job.AiActionId is { } aid)
                 _store.UpdateAiAction(aid, now_dead ? "failed" : "queued", error: ex.Message);
             JobFailed?.Invoke(job.RecordingId, ex);
         }
@@ -134,7 +134,7 @@ public sealed class JobWorker : IAsyncDisposable
         // Se a gravação traduz para outro idioma, esta análise deve sair no idioma de
         // destino, não em português: é pedido no prompt e a resposta é conferida pela
         // escrita esperada desse idioma.
-        if (RecordingStore.SpecOf(_store.GetDetail(job.RecordingId)!.Recording) is { Mode: "to" } spec
+        if (RecordingStore.SpecOf(_store.GetDetail(job.RecordingId)!.Recording) is { Mode: TranslateSpec.ModeTo } spec
             && spec.Target is { } target && target != "pt")
         {
             instruction += $"\nResponda em {Languages.NameOf(target)}.";
@@ -150,7 +150,7 @@ public sealed class JobWorker : IAsyncDisposable
     public AiAction RequestAiAction(string recordingId, string type, string? prompt = null)
     {
         var action = _store.CreateAiAction(recordingId, type, prompt);
-        _queue.Enqueue("ai_action", recordingId, aiActionId: action.Id);
+        _queue.Enqueue(JobKind.AiAction, recordingId, aiActionId: action.Id);
         Kick();
         return action;
     }
