@@ -32,8 +32,8 @@ public sealed class NativeEmailAuth
         get
         {
             var authority = new Uri(_options.Authority);
-            var host = authority.Host.Split('.')[0]; // the tenant subdomain doubles as its CIAM domain
-            return $"{authority.Scheme}://{authority.Host}/{host}.onmicrosoft.com/";
+            var tenant = authority.Host.Split('.')[0]; // the tenant subdomain doubles as its CIAM domain
+            return $"{authority.Scheme}://{authority.Host}/{tenant}.onmicrosoft.com/";
         }
     }
 

@@ -8,13 +8,13 @@ namespace TranscribeApp.Core.Data;
 /// </summary>
 public sealed class JobQueue
 {
-    private readonly Database Db;
-    public JobQueue(Database db) => Db = db;
+    private readonly Database db;
+    public JobQueue(Database db) => this.db = db;
 
     public bool Enqueue(string kind, string recordingId, string? aiActionId = null, long? runAt = null)
     {
         var now = Time.NowMs;
-        using var conn = Db.Open();
+        using var conn = db.Open();
         // Returns false when a unique constraint rejects the row, so callers can tell a duplicate
         // enqueue from a new one.
         return conn.Execute(
@@ -27,7 +27,7 @@ public sealed class JobQueue
     public Job? ClaimNext(long? now = null)
     {
         var t = now ?? Time.NowMs;
-        using var conn = Db.Open();
+        using var conn = db.Open();
         // Ties on next_run_at fall back to created_at so equal-time jobs run in enqueue order.
         // Returns null when nothing is due.
         return conn.QueryFirstOrDefault<Job>(
@@ -38,7 +38,7 @@ public sealed class JobQueue
 
     public void Complete(string id)
     {
-        using var conn = Db.Open();
+        using var conn = db.Open();
         conn.Execute("UPDATE jobs SET status = 'done', last_error = NULL, updated_at = @now WHERE id = @id",
             new { id, now = Time.NowMs });
     }
@@ -54,7 +54,7 @@ public sealed class JobQueue
     public bool Fail(string id, string error, bool permanent = false, long? now = null)
     {
         var t = now ?? Time.NowMs;
-        using var conn = Db.Open();
+        using var conn = db.Open();
         var job = conn.QuerySingle<Job>("SELECT * FROM jobs WHERE id = @id", new { id });
         // Attempts was already raised by the claim, so with MaxAttempts 5 the fifth failed run
         // gives up.
@@ -70,7 +70,7 @@ public sealed class JobQueue
     /// <summary>Crash recovery: anything left 'running' when the app quits is re-queued.</summary>
     public int ResetOrphans()
     {
-        using var conn = Db.Open();
+        using var conn = db.Open();
         // Attempts is left unchanged here, so an interrupted run still counts toward MaxAttempts.
         return conn.Execute("UPDATE jobs SET status = 'queued', updated_at = @now WHERE status = 'running'",
             new { now = Time.NowMs });
@@ -78,7 +78,7 @@ public sealed class JobQueue
 
     public IReadOnlyList<Job> ForRecording(string recordingId)
     {
-        using var conn = Db.Open();
+        using var conn = db.Open();
         return conn.Query<Job>("SELECT * FROM jobs WHERE recording_id = @recordingId ORDER BY created_at", new { recordingId }).AsList();
     }
 }

@@ -88,8 +88,8 @@ public static class SegmentGrouping
     {
         // Segments with no translation are skipped, so the joined text may cover only part of the
         // block; the language comes from the first match.
-        var t = block.SegmentIds.Select(id => bySource.GetValueOrDefault(id)).Where(t => t is not null).ToList();
-        return (string.Join(" ", t.Select(t => t!.Text.Trim())), t.FirstOrDefault()?.Language);
+        var found = block.SegmentIds.Select(id => bySource.GetValueOrDefault(id)).Where(t => t is not null).ToList();
+        return (string.Join(" ", found.Select(t => t!.Text.Trim())), found.FirstOrDefault()?.Language);
     }
 }
 

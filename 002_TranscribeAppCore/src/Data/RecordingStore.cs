@@ -121,9 +121,8 @@ public sealed class RecordingStore
             "DELETE FROM segments WHERE recording_id = @recordingId AND pass = @pass AND channel = 'translation'",
             new { recordingId, pass }, tx);
 
-        // Keyed by segment id with its seq as the value, so each translation inherits the seq of
-        // its source and sorts next to it.
-        var sourceIdBySeq = cn.Query<(string Id, long Seq)>(
+        // Each translation inherits the seq of its source and sorts next to it.
+        var seqBySourceId = cn.Query<(string Id, long Seq)>(
                 "SELECT id, seq FROM segments WHERE recording_id = @recordingId AND pass = @pass AND channel = 'original'",
                 new { recordingId, pass }, tx)
             .ToDictionary(s => s.Id, s => s.Seq);
@@ -131,7 +130,7 @@ public sealed class RecordingStore
         var now = Time.NowMs;
         foreach (var t in translations)
         {
-            if (!sourceIdBySeq.TryGetValue(t.SourceSegmentId, out var seq)) continue;
+            if (!seqBySourceId.TryGetValue(t.SourceSegmentId, out var seq)) continue;
             if (t.Text.Length == 0) continue;
             InsertTranslation(cn, tx, recordingId, pass, seq, t.SourceSegmentId, t.Language, t.Text, now);
         }

@@ -15,7 +15,7 @@ public sealed class FinalTranslator(RecordingStore store, FoundryHttp foundry)
 
     const int BatchSize = 40;
 
-    const string System = """
+    const string SystemPrompt = """
         Você é um tradutor profissional. Traduza com naturalidade, mantendo nomes próprios, siglas e termos técnicos
         (ex.: ExpressRoute, failover, SAP) como no original. Não resuma, não explique, não junte trechos.
         Responda SOMENTE com JSON válido, sem texto antes ou depois.
@@ -50,7 +50,7 @@ public sealed class FinalTranslator(RecordingStore store, FoundryHttp foundry)
         {
             List<Segment> batch = segments.Skip(start).Take(BatchSize).ToList();
             var numbered = string.Join('\n', batch.Select((s, i) => $"{i + 1}. {s.Text.Trim()}"));
-            string reply = await _foundry.ChatAsync(System,
+            string reply = await _foundry.ChatAsync(SystemPrompt,
                 Instruction(spec) + "\n\nTrechos:\n" + numbered, ct, allowed);
 
             foreach ((int number, string lang, string translation) in Parse(reply))
@@ -90,7 +90,7 @@ public sealed class FinalTranslator(RecordingStore store, FoundryHttp foundry)
         if (start < 0 || end <= start) yield break;
         JsonArray? array;
         try { array = JsonNode.Parse(reply[start..(end + 1)]) as JsonArray; }
-        catch (global::System.Text.Json.JsonException) { yield break; }
+        catch (System.Text.Json.JsonException) { yield break; }
         // A root that isn't an array yields nothing. Items that aren't objects, and fields that
         // are missing or of another kind ("i": "1", "i": 1.5, "t": 3), come out as 0 or empty and
         // are filtered by the caller.

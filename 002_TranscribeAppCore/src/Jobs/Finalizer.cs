@@ -73,8 +73,7 @@ public sealed class Finalizer(RecordingStore store, FoundryHttp foundry, AppPath
     /// </summary>
     private async Task<IReadOnlyList<FinalSegment>> FromWavAsync(string recordingId, string wav, CancellationToken ct)
     {
-        System.Collections.Generic.IReadOnlyList<(int StartSample, int EndSample)> chunks =
-            ChunkPlanner.Plan(AudioFiles.Energy100ms(wav), 14400, 300);
+        IReadOnlyList<(int Start, int End)> chunks = ChunkPlanner.Plan(AudioFiles.Energy100ms(wav), 14400, 300);
         Progress?.Invoke(recordingId, 0, chunks.Count);
         (int start, int end) = chunks[0];
         IReadOnlyList<DiarizedSegment> first = await _foundry.DiarizeAsync(
@@ -93,8 +92,8 @@ public sealed class Finalizer(RecordingStore store, FoundryHttp foundry, AppPath
         foreach (var batch in await Task.WhenAll(Enumerable.Range(1, chunks.Count - 1).Select(async i =>
         {
             (int chunkStart, int chunkEnd) = chunks[i];
-            byte[] opus = await Task.Run(() => AudioFiles.EncodeAacSlice(wav, chunkStart * 1_600L, chunkEnd * 1_600L, 24000), ct);
-            IReadOnlyList<DiarizedSegment> segs = await _foundry.DiarizeAsync(opus, $"chunk-{i}.m4a", known, ct);
+            byte[] aac = await Task.Run(() => AudioFiles.EncodeAacSlice(wav, chunkStart * 1_600L, chunkEnd * 1_600L, 24000), ct);
+            IReadOnlyList<DiarizedSegment> segs = await _foundry.DiarizeAsync(aac, $"chunk-{i}.m4a", known, ct);
             Progress?.Invoke(recordingId, Interlocked.Increment(ref done), chunks.Count);
             // The chunk start is in 100 ms frames. For example, frame 14400 gives an offset of
             // 1,440,000 ms.

@@ -109,12 +109,12 @@ public sealed class JobWorker : IAsyncDisposable
         catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
         {
             var retry = ex is FoundryException { Retryable: true };
-            var now_dead = _queue.Fail(job.Id, ex.Message, permanent: !retry);
+            var gaveUp = _queue.Fail(job.Id, ex.Message, permanent: !retry);
             if (job.Kind == JobKind.Finalize)
-                _store.SetStatus(job.RecordingId, now_dead ? RecordingStatus.Failed : RecordingStatus.Queued,
-                    now_dead ? ex.Message : ex.Message + " Tentando de novo em instantes.");
-            if (job.Kind == JobKind.AiAction && job.AiActionId is { } aid)
-                _store.UpdateAiAction(aid, now_dead ? "failed" : "queued", error: ex.Message);
+                _store.SetStatus(job.RecordingId, gaveUp ? RecordingStatus.Failed : RecordingStatus.Queued,
+                    gaveUp ? ex.Message : ex.Message + " Tentando de novo em instantes.");
+            if (job.Kind == JobKind.AiAction && job.AiActionId is { } actionId)
+                _store.UpdateAiAction(actionId, gaveUp ? "failed" : "queued", error: ex.Message);
             JobFailed?.Invoke(job.RecordingId, ex);
         }
         RecordingChanged?.Invoke(job.RecordingId);
