@@ -28,9 +28,8 @@ internal sealed class LoopChannel : IDisposable
         };
         Jitter = new JitterBuffer(_buffer, delay);
         // Resampled to the mic's rate only when the device runs at another one.
-        ISampleProvider conv = Capture.WaveFormat.SampleRate == micRate
+        _atMicRate = Capture.WaveFormat.SampleRate == micRate
             ? Jitter : new WdlResamplingSampleProvider(Jitter, micRate);
-        _atMicRate = conv;
 
         Capture.DataAvailable += OnData;
         // A device that fails mid-session (unplugged headset) is reported through the callback so the owner learns of it.

@@ -1,9 +1,6 @@
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
-using System.Text.Json.Nodes;
-using System.Text.Json.Serialization;
 using System.Text.Json;
-using System.Web;
 
 namespace TranscribeApp.Core.Backend;
 
@@ -52,7 +49,7 @@ public sealed class NoMinutesException() : BackendException(
 /// 409: a conta já tem outra gravação aberta (<see cref="OpenSessionId"/> traz o
 /// id dela) ou a sessão foi encerrada pelo servidor. <see cref="Abandoned"/> vem
 /// do corpo do ProblemDetails.
-public sealed partial class SessionConflictException : BackendException
+public sealed class SessionConflictException : BackendException
 {
     public SessionConflictException(string message, Guid? openSessionId, bool abandoned)
         : base(message, System.Net.HttpStatusCode.Conflict)

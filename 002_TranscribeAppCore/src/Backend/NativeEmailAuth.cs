@@ -1,6 +1,3 @@
-using System.Linq;
-using System.Net.Http;
-using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 

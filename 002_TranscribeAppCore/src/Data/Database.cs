@@ -3,7 +3,6 @@ namespace TranscribeApp.Core.Data;
 using Microsoft.Data.Sqlite;
 using System.Data;
 using Dapper;
-using System.Data.Common;
 
 public sealed class Database
 {
@@ -34,9 +33,7 @@ public sealed class Database
         connection.Open();
         // Another connection holding a lock makes this one wait up to 5 s instead of failing at
         // once with SQLITE_BUSY.
-        connection.Execute(
-            "PRAGMA busy_timeout = 5000",
-            transaction: null);
+        connection.Execute("PRAGMA busy_timeout = 5000");
         return connection;
     }
 

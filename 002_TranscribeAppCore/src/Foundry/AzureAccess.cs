@@ -101,9 +101,9 @@ public sealed class BackendAzureAccess : IAzureAccess
     private static async Task<T> Translate<T>(Func<Task<T>> call)
     {
         try { return await call(); }
-        catch (Backend.BackendException ex) when (ex is Backend.BackendSignInRequiredException or Backend.BackendUnauthorizedException)
+        catch (BackendException ex) when (ex is BackendSignInRequiredException or BackendUnauthorizedException)
         { throw new SignInRequiredException("Entre na sua conta do Voxtra (Configurações). A gravação fica salva e é processada depois do login."); }
-        catch (Backend.BackendException ex)
+        catch (BackendException ex)
         { throw new FoundryException(ex.Message, ex.Status, ex.Retryable, ex); }
     }
 }

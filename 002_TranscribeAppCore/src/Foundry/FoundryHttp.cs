@@ -1,12 +1,6 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json.Nodes;
-using System.Threading;
-using System.Threading.Tasks;
 
 namespace TranscribeApp.Core.Foundry;
 
@@ -21,8 +15,8 @@ namespace TranscribeApp.Core.Foundry;
 /// </summary>
 public sealed class FoundryHttp
 {
-    private FoundryOptions _options;
-    private IAzureAccess _azure;
+    private readonly FoundryOptions _options;
+    private readonly IAzureAccess _azure;
     private readonly HttpClient _http;
 
     public FoundryHttp(FoundryOptions options, IAzureAccess azure, HttpClient? http = null)
@@ -69,8 +63,7 @@ public sealed class FoundryHttp
                 new JsonObject { ["role"] = "user", ["content"] = user }),
             ["max_completion_tokens"] = 8000
         };
-        var content = body.ToJsonString();
-        var doc = await SendAsync(new FoundryCall.Chat(), new StringContent(content, Encoding.UTF8, "application/json"), ct);
+        var doc = await SendAsync(new FoundryCall.Chat(), new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json"), ct);
         // Only the first choice is read; a missing path or an empty choices array is treated the
         // same as empty text.
         var text = (doc["choices"] as JsonArray)?.FirstOrDefault()?["message"]?["content"]?.GetValue<string>();

@@ -44,8 +44,7 @@ public sealed partial class SpeechLiveTranscriber : ILiveEngine, IAsyncDisposabl
 
     public async Task ConnectAsync(CancellationToken ct)
     {
-        string token = await _speechToken(ct);
-        _lastToken = token;
+        _lastToken = await _speechToken(ct);
 
         var config = SpeechConfig.FromAuthorizationToken(_lastToken, _options.SpeechRegion);
         config.SpeechRecognitionLanguage = _options.LiveLanguage;
@@ -72,14 +71,14 @@ public sealed partial class SpeechLiveTranscriber : ILiveEngine, IAsyncDisposabl
             // Empty interim results are dropped so the UI never shows a blank line.
             if (e.Result.Text.Length > 0)
             {
-                Update?.Invoke(new LiveUpdate(_itemId, false, e.Result.Text, Speaker(e.Result.SpeakerId)));
+                Update?.Invoke(new LiveUpdate(_itemId, false, e.Result.Text, SpeakerOf(e.Result.SpeakerId)));
             }
         };
         _transcriber.Transcribed += (_, e) =>
         {
             if (e.Result.Reason == ResultReason.RecognizedSpeech && e.Result.Text.Length > 0)
             {
-                Update?.Invoke(new LiveUpdate(_itemId, true, e.Result.Text, Speaker(e.Result.SpeakerId)));
+                Update?.Invoke(new LiveUpdate(_itemId, true, e.Result.Text, SpeakerOf(e.Result.SpeakerId)));
             }
             // Rotated after every final event, even one with no text, so the next utterance never
             // reuses an id that was already finalised.
@@ -104,7 +103,7 @@ public sealed partial class SpeechLiveTranscriber : ILiveEngine, IAsyncDisposabl
             // before that only reports.
             _stopped?.TrySetResult();
         };
-        ((Recognizer)_transcriber).SessionStopped += (_, _) => _stopped?.TrySetResult();
+        _transcriber.SessionStopped += (_, _) => _stopped?.TrySetResult();
 
         // Cancellation is checked only before starting; once StartTranscribingAsync begins it is
         // not interrupted.
@@ -164,13 +163,11 @@ public sealed partial class SpeechLiveTranscriber : ILiveEngine, IAsyncDisposabl
         }
     }
 
-    /// <summary>"Guest-1" → "1"; empty or "Unknown" → "".</summary>
-    public static string SpeakerOf(string id) => Speaker(id);
-
     /// <summary>
-    /// Only the "Guest-" prefix is removed, so any other id passes through unchanged.
+    /// "Guest-1" → "1"; empty or "Unknown" → "". Only the "Guest-" prefix is removed, so any other
+    /// id passes through unchanged.
     /// </summary>
-    private static string Speaker(string id) =>
+    public static string SpeakerOf(string id) =>
         string.IsNullOrEmpty(id) || id.Equals("Unknown", StringComparison.OrdinalIgnoreCase)
             ? ""
             : id.Replace("Guest-", "", StringComparison.OrdinalIgnoreCase);
