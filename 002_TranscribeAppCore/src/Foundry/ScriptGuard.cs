@@ -13,13 +13,13 @@ public static class ScriptGuard
     {
         // Holds the 128-character block numbers of non-Latin letters found in the input; output
         // letters in those blocks are not counted.
-        var frame = new HashSet<int>();
+        var inputBlocks = new HashSet<int>();
 
         foreach (var c in input)
         {
             if (IsNonLatinLetter(c))
             {
-                frame.Add(Block(c));
+                inputBlocks.Add(Block(c));
             }
         }
 
@@ -28,7 +28,7 @@ public static class ScriptGuard
         // Counts every occurrence, so one foreign word of five letters adds five.
         foreach (var c in output)
         {
-            if (IsNonLatinLetter(c) && !frame.Contains(Block(c)))
+            if (IsNonLatinLetter(c) && !inputBlocks.Contains(Block(c)))
             {
                 alien++;
             }
