@@ -76,7 +76,7 @@ public partial class AudioPlayerBar : UserControl
             Seek.Maximum = Math.Max(1, Duration);
             Seek.Value = Math.Min(Position, Seek.Maximum);
             TimeText.Text = Format(Position) + " / " + Format(Duration);
-            PlayGlyph.Text = IsPlaying ? "\uE769" : "\uE768";
+            PlayGlyph.Text = IsPlaying ? Glyphs.Pause : Glyphs.Play;
             AutomationProperties.SetName(PlayButton, IsPlaying ? "Pausar" : "Tocar");
             // Compares with a 0.01 tolerance so a bound value like 1.2500001 still matches 1.25.
             int index = Array.FindIndex(Speeds, s => Math.Abs(s - Speed) < 0.01);

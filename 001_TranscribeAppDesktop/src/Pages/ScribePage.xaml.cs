@@ -51,12 +51,12 @@ public partial class ScribePage : UserControl
     }
 
     // Text size presets.
-    private void OnSmallText(object sender, RoutedEventArgs e) => _vm.TextSize = 16;
+    private void OnSmallText(object sender, RoutedEventArgs e) => _vm.TextSize = CaptureViewModel.SmallTextSize;
     /// <summary>
     /// Sizes are in WPF device-independent units: 16 small, 20 default, 26 large.
     /// </summary>
-    private void OnDefaultText(object sender, RoutedEventArgs e) => _vm.TextSize = 20;
-    private void OnLargeText(object sender, RoutedEventArgs e) => _vm.TextSize = 26;
+    private void OnDefaultText(object sender, RoutedEventArgs e) => _vm.TextSize = CaptureViewModel.DefaultTextSize;
+    private void OnLargeText(object sender, RoutedEventArgs e) => _vm.TextSize = CaptureViewModel.LargeTextSize;
 
     /// <summary>Popup closed by a click outside it — release the pill's
     /// pressed state so it doesn't stay latched.</summary>

@@ -6,6 +6,8 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Input;
 using TranscribeApp.Core.Audio;
+using TranscribeApp.Core.Data;
+using TranscribeApp.Desktop.Controls;
 using TranscribeApp.Desktop.Services;
 
 namespace TranscribeApp.Desktop.Pages;
@@ -68,7 +70,7 @@ public partial class SettingsPage
     void LoadSystem()
     {
         var allowed = MicrophoneAllowed();
-        MicPermissionGlyph.Text = allowed ? "\uE73E" : "\uE7BA";
+        MicPermissionGlyph.Text = allowed ? Glyphs.Check : Glyphs.Warning;
         MicPermissionText.Text = allowed ? "Permitido" : "Bloqueado no Windows";
         var tone = allowed ? "Brush.Success" : "Brush.Danger";
         MicPermissionGlyph.SetResourceReference(TextBlock.ForegroundProperty, tone);
@@ -76,7 +78,7 @@ public partial class SettingsPage
         MicPermissionFix.Visibility = allowed ? Visibility.Collapsed : Visibility.Visible;
 
         var devices = AudioDevices.Microphones();
-        var chosen = _app.Settings.Get<string?>("mic_device", null);
+        var chosen = _app.Settings.Get<string?>(SettingsStore.MicDevice, null);
         MicCombo.ItemsSource = devices;
         MicCombo.SelectedItem = devices.FirstOrDefault(m => m.Id == chosen) ?? devices[0];
         StartupSwitch.IsChecked = StartsWithWindows();
@@ -121,7 +123,7 @@ public partial class SettingsPage
     void OnMicChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
     {
         if (MicCombo.SelectedItem is not AudioDevice device) return;
-        if (!_loading) _app.Settings.Set("mic_device", device.Id);
+        if (!_loading) _app.Settings.Set(SettingsStore.MicDevice, device.Id);
         // The meter restarts on the newly selected device.
         if (IsLoaded && SystemPanel.Visibility == Visibility.Visible) StartMeter();
     }
@@ -269,9 +271,9 @@ public partial class SettingsPage
     // --- Gravação: alto-falantes e reunião ------------------------------------
     void LoadRecording()
     {
-        SpeakersSwitch.IsChecked = _app.Settings.Get<bool>("separate_speakers", true);
-        SystemAudioSwitch.IsChecked = _app.Settings.Get<string>("capture_mode", "meeting") == "meeting";
-        MicMutedSwitch.IsChecked = _app.Settings.Get<bool>("mic_muted", false);
+        SpeakersSwitch.IsChecked = _app.Settings.Get<bool>(SettingsStore.SeparateSpeakers, true);
+        SystemAudioSwitch.IsChecked = _app.Settings.Get<string>(SettingsStore.CaptureMode, CaptureModes.Meeting) == CaptureModes.Meeting;
+        MicMutedSwitch.IsChecked = _app.Settings.Get<bool>(SettingsStore.MicMutedByDefault, false);
         // The mute switch is usable only while meeting capture is on, which matches
         // OnSystemAudioToggle.
         MicMutedSwitch.IsEnabled = SystemAudioSwitch.IsChecked == true;
@@ -279,20 +281,20 @@ public partial class SettingsPage
     }
 
     void OnSpeakersToggle(object sender, RoutedEventArgs e)
-        => _app.Settings.Set("separate_speakers", SpeakersSwitch.IsChecked == true);
+        => _app.Settings.Set(SettingsStore.SeparateSpeakers, SpeakersSwitch.IsChecked == true);
 
     void OnSystemAudioToggle(object sender, RoutedEventArgs e)
     {
         var reunion = SystemAudioSwitch.IsChecked == true;
-        _app.Settings.Set("capture_mode", reunion ? "meeting" : "mic");
+        _app.Settings.Set(SettingsStore.CaptureMode, reunion ? CaptureModes.Meeting : CaptureModes.Microphone);
         // Muting only applies in meeting mode. It is cleared and disabled when leaving that mode
         // so it cannot stay on unseen.
-        if (!reunion) { _app.Settings.Set("mic_muted", false); MicMutedSwitch.IsChecked = false; }
+        if (!reunion) { _app.Settings.Set(SettingsStore.MicMutedByDefault, false); MicMutedSwitch.IsChecked = false; }
         MicMutedSwitch.IsEnabled = reunion;
     }
 
     void OnMicMutedToggle(object sender, RoutedEventArgs e)
-        => _app.Settings.Set("mic_muted", MicMutedSwitch.IsChecked == true);
+        => _app.Settings.Set(SettingsStore.MicMutedByDefault, MicMutedSwitch.IsChecked == true);
 
     void LoadTags()
     {
@@ -301,7 +303,7 @@ public partial class SettingsPage
         {
             var remove = new Button
             {
-                Content = "\uE74D",
+                Content = Glyphs.Delete,
                 Cursor = Cursors.Hand, ToolTip = $"Apagar a tag {tag.Name}",
                 Margin = new Thickness(8, 0, 0, 0), Padding = new Thickness(0),
                 FontSize = 11, BorderThickness = new Thickness(0), Background = System.Windows.Media.Brushes.Transparent,

@@ -64,12 +64,12 @@ public partial class TranslatorPage : UserControl
     }
 
     // The text-size menu's three sizes.
-    private void OnSmallText(object sender, RoutedEventArgs e) => _vm.TextSize = 16;
+    private void OnSmallText(object sender, RoutedEventArgs e) => _vm.TextSize = CaptureViewModel.SmallTextSize;
     /// <summary>
     /// Sizes are font sizes in device-independent units, bound to both panels through TextSize.
     /// </summary>
-    private void OnDefaultText(object sender, RoutedEventArgs e) => _vm.TextSize = 20;
-    private void OnLargeText(object sender, RoutedEventArgs e) => _vm.TextSize = 26;
+    private void OnDefaultText(object sender, RoutedEventArgs e) => _vm.TextSize = CaptureViewModel.DefaultTextSize;
+    private void OnLargeText(object sender, RoutedEventArgs e) => _vm.TextSize = CaptureViewModel.LargeTextSize;
 
     /// <summary>
     /// The open popup's child and the button that opens it, or null when

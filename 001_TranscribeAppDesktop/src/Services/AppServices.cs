@@ -26,7 +26,7 @@ public sealed class AppServices : IAsyncDisposable
         Options = new FoundryOptions();
         Tokens = new TokenProvider(Options, Paths.Auth);
         BackendOptions = BackendOptions.Load(Paths.Root);
-        UsageMarker = new OpenSessionMarker(Path.Combine(Paths.Root, "open-session.json"));
+        UsageMarker = new OpenSessionMarker(Path.Combine(Paths.Root, OpenSessionMarker.FileName));
 
         // Por quem a transcrição paga, se há uma conta Voxtra.
         if (BackendOptions.Enabled)
@@ -58,7 +58,7 @@ public sealed class AppServices : IAsyncDisposable
 
         // The speaker setting is read through a delegate, so each finalize uses the current value,
         // not the one at startup.
-        Finalizer = new Finalizer(Store, Foundry, Paths, () => Settings.Get("separate_speakers", true));
+        Finalizer = new Finalizer(Store, Foundry, Paths, () => Settings.Get(SettingsStore.SeparateSpeakers, true));
         Tags = new TagStore(Database);
         Worker = new JobWorker(Queue, Store, Finalizer, Foundry);
     }
@@ -132,8 +132,8 @@ public sealed class AppServices : IAsyncDisposable
     {
         // Status goes back to queued before the job is enqueued, so the list shows it waiting
         // while the worker is kicked.
-        Store.SetStatus(recordingId, "queued");
-        Queue.Enqueue("finalize", recordingId);
+        Store.SetStatus(recordingId, RecordingStatus.Queued);
+        Queue.Enqueue(JobKind.Finalize, recordingId);
         Worker.Kick();
     }
 

@@ -169,7 +169,7 @@ public abstract partial class CaptureViewModel : ObservableObject
     partial void OnIsMeetingModeChanged(bool value)
     {
         OnPropertyChanged(nameof(SourceLabel));
-        App.Settings.Set("capture_mode", value ? "meeting" : "mic");
+        App.Settings.Set(SettingsStore.CaptureMode, value ? CaptureModes.Meeting : CaptureModes.Microphone);
         if (!value)
             IsMicMuted = false;
     }
@@ -177,7 +177,7 @@ public abstract partial class CaptureViewModel : ObservableObject
     partial void OnIsMicMutedChanged(bool value)
     {
         OnPropertyChanged(nameof(SourceLabel));
-        App.Settings.Set("mic_muted", value);
+        App.Settings.Set(SettingsStore.MicMutedByDefault, value);
         if (_source is MeetingAudioSource meeting)
             meeting.MicMuted = value;
     }
@@ -198,9 +198,9 @@ public abstract partial class CaptureViewModel : ObservableObject
         if (IsCapturing)
             return;
 
-        IsMeetingMode = App.Settings.Get("capture_mode", "meeting") == "meeting";
-        IsMicMuted = IsMeetingMode && App.Settings.Get("mic_muted", false);
-        SeparateSpeakers = App.Settings.Get("separate_speakers", true);
+        IsMeetingMode = App.Settings.Get(SettingsStore.CaptureMode, CaptureModes.Meeting) == CaptureModes.Meeting;
+        IsMicMuted = IsMeetingMode && App.Settings.Get(SettingsStore.MicMutedByDefault, false);
+        SeparateSpeakers = App.Settings.Get(SettingsStore.SeparateSpeakers, true);
     }
 
     /// <summary>
@@ -371,7 +371,7 @@ public abstract partial class CaptureViewModel : ObservableObject
 
         IsEmpty = items.Count == 0;
 
-        var isTranslation = _kind == "translate";
+        var isTranslation = _kind == RecordingKind.Translate;
         IsSearchEmpty = IsEmpty && !string.IsNullOrWhiteSpace(Search);
         if (IsSearchEmpty)
         {
@@ -399,7 +399,7 @@ public abstract partial class CaptureViewModel : ObservableObject
     /// </summary>
     private async Task<bool> OpenUsageAsync(BackendClient backend)
     {
-        var kind = _kind == "translate" ? UsageKind.Translate : UsageKind.Live;
+        var kind = _kind == RecordingKind.Translate ? UsageKind.Translate : UsageKind.Live;
         try
         {
             _meter = await UsageMeter.OpenAsync(backend, kind, App.UsageMarker);
@@ -506,7 +506,7 @@ public abstract partial class CaptureViewModel : ObservableObject
         IAudioSource source;
         try
         {
-            var microphone = App.Settings.Get<string?>("mic_device", null);
+            var microphone = App.Settings.Get<string?>(SettingsStore.MicDevice, null);
             // A plain dictation opens the microphone and nothing else. A meeting opens both,
             // because the whole point of a meeting is what the other side said.
             source = IsMeetingMode

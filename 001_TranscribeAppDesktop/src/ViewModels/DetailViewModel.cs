@@ -86,8 +86,8 @@ public sealed partial class DetailViewModel : ObservableObject
         var spec = RecordingStore.SpecOf(r);
         var translationInfo = spec switch
         {
-            { Mode: "to" } => " · traduzido para " + Languages.NameOf(spec.Target),
-            { Mode: "between" } => $" · {Languages.NameOf(spec.PairA)} ⇄ {Languages.NameOf(spec.PairB)}",
+            { Mode: TranslateSpec.ModeTo } => " · traduzido para " + Languages.NameOf(spec.Target),
+            { Mode: TranslateSpec.ModeBetween } => $" · {Languages.NameOf(spec.PairA)} ⇄ {Languages.NameOf(spec.PairB)}",
             _ => ""
         };
         Meta = Format.LongDate(r.CreatedAt) + " · " + Format.Duration(r.DurationMs) + translationInfo;
@@ -140,14 +140,14 @@ public sealed partial class DetailViewModel : ObservableObject
                 block.SpeakerId is null ? 1 : speakerIds.IndexOf(block.SpeakerId) + 1,
                 Format.Clock(block.StartMs),
                 block.Text,
-                block.Pass == "live" ? SegmentKind.Live : SegmentKind.Final,
+                block.Pass == SegmentPass.Live ? SegmentKind.Live : SegmentKind.Final,
                 translatedId, Languages.NameOf(translationLanguage),
                 parts));
         }
 
         HasSegments = Segments.Count > 0;
         HasTranslations = Segments.Any(s => s.Translation.Length > 0);
-        IsLearningMode = _app.Settings.Get("learning_mode", false);
+        IsLearningMode = _app.Settings.Get(TranslatorViewModel.LearningModeKey, false);
         EmptyTranscriptMessage = r.Status switch
         {
             "failed" => "Sem texto: o processamento falhou. Use \"Tentar de novo\" acima.",
@@ -157,7 +157,7 @@ public sealed partial class DetailViewModel : ObservableObject
 
         Questions.Clear();
         // Reversed so the newest custom question is shown first.
-        foreach (var action in _detail.AiActions.Where(a => a.Type == "custom").Reverse())
+        foreach (var action in _detail.AiActions.Where(a => a.Type == AiActionType.Custom).Reverse())
             Questions.Add(new QuestionItem(
                 action.Prompt ?? "", StateOf(action), action.Output ?? "", action.LastError ?? ""));
 
@@ -178,7 +178,7 @@ public sealed partial class DetailViewModel : ObservableObject
         // Blank questions are ignored; the question is trimmed before sending and the box cleared
         // only after a request is made.
         if (string.IsNullOrWhiteSpace(Question)) return;
-        _app.Worker.RequestAiAction(Id, "custom", Question.Trim());
+        _app.Worker.RequestAiAction(Id, AiActionType.Custom, Question.Trim());
         Question = "";
         Reload();
     }
@@ -237,7 +237,7 @@ public sealed partial class DetailViewModel : ObservableObject
         // Only final-pass original-channel segments with both timestamps and non-blank text become
         // playable, ordered by start time; live or translated segments are never playable.
         var parts = _detail!.Segments
-            .Where(s => s.Channel == "original" && s.Pass == "final"
+            .Where(s => s.Channel == "original" && s.Pass == SegmentPass.Final
                         && s.StartMs.HasValue && s.EndMs.HasValue && s.Text.Trim().Length > 0)
             .OrderBy(s => s.StartMs)
             .Select(s => new PlayablePart(s.Id, s.StartMs!.Value, s.EndMs!.Value)).ToList();
@@ -289,11 +289,11 @@ public sealed partial class DetailViewModel : ObservableObject
     partial void OnSelectedTabChanged(string value)
     {
         IsTranscriptTab = value == TranscriptTab;
-        IsCustomTab = value == "custom";
+        IsCustomTab = value == AiActionType.Custom;
         // Any tab other than transcript and custom counts as a preset.
         IsPresetTab = !IsTranscriptTab && !IsCustomTab;
         UpdatePanel();
     }
 
-    partial void OnIsLearningModeChanged(bool value) => _app.Settings.Set("learning_mode", value);
+    partial void OnIsLearningModeChanged(bool value) => _app.Settings.Set(TranslatorViewModel.LearningModeKey, value);
 }

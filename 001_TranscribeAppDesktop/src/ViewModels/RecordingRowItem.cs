@@ -42,7 +42,7 @@ public sealed record RecordingRowItem(
             "failed" => RecordingStatus.Failed,
             _ => RecordingStatus.Ready,
         },
-        IsTranslation: r.Kind == "translate",
+        IsTranslation: r.Kind == RecordingKind.Translate,
         Duration: Format.Friendly(r.DurationMs),
         Day: Format.Day(r.CreatedAt));
 }

@@ -1,4 +1,5 @@
 using TranscribeApp.Core.Capture;
+using TranscribeApp.Core.Data;
 
 namespace TranscribeApp.Desktop.ViewModels;
 
@@ -9,7 +10,7 @@ public sealed class ScribeViewModel : CaptureViewModel
 {
     public System.Collections.ObjectModel.ObservableCollection<LiveLine> LiveLines { get; } = [];
 
-    public ScribeViewModel(Services.AppServices app) : base(app, "transcribe") => LoadTextSize();
+    public ScribeViewModel(Services.AppServices app) : base(app, RecordingKind.Transcribe) => LoadTextSize();
 
     /// <summary>Name of the chosen live language, e.g. "Português (Brasil)".</summary>
     public string LanguageLabel => Languages.NameOf(App.Options.LiveLanguage);

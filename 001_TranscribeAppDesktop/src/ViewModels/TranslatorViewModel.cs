@@ -32,7 +32,7 @@ public sealed partial class TranslatorViewModel : CaptureViewModel
 
     private readonly Dictionary<int, DateTime> _finalAt = [];
 
-    public TranslatorViewModel(AppServices app) : base(app, "translate")
+    public TranslatorViewModel(AppServices app) : base(app, RecordingKind.Translate)
     {
         RevealOptions = [new RevealOption(0, "ao passar o mouse"), new RevealOption(5, "após 5 s"), new RevealOption(10, "após 10 s")];
         Languages = Core.Capture.Languages.All;
@@ -41,7 +41,7 @@ public sealed partial class TranslatorViewModel : CaptureViewModel
         SpokenOptions = spoken;
 
         SettingsStore settings = app.Settings;
-        IsBetweenMode = settings.Get("translate_mode", "to") == "between";
+        IsBetweenMode = settings.Get("translate_mode", TranslateSpec.ModeTo) == TranslateSpec.ModeBetween;
         TargetCode = settings.Get("translate_target", "pt");
         SpokenCode = settings.Get("translate_spoken", DefaultSpoken);
         PairA = settings.Get("translate_pair_a", "pt");
@@ -295,7 +295,7 @@ public sealed partial class TranslatorViewModel : CaptureViewModel
 
     partial void OnIsBetweenModeChanged(bool value)
     {
-        App.Settings.Set("translate_mode", value ? "between" : "to");
+        App.Settings.Set("translate_mode", value ? TranslateSpec.ModeBetween : TranslateSpec.ModeTo);
         UpdateLabels();
     }
 
