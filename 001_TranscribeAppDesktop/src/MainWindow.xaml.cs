@@ -133,18 +133,18 @@ public partial class MainWindow : Window
         // shown at the same time as the card.
         if (a is not null && a.RemainingCredits is { } credits)
         {
-            var es = System.Globalization.CultureInfo.GetCultureInfo("pt-BR");
+            var ptBr = System.Globalization.CultureInfo.GetCultureInfo("pt-BR");
             string name = _app.BackendTokens?.DisplayName ?? a.Email ?? _app.BackendTokens?.Account ?? "?";
             // The initial comes from the trimmed name and is upper-cased with pt-BR rules. A blank
             // name shows "?".
-            AvatarInitial.Text = name.Trim().Length > 0 ? name.Trim()[..1].ToUpper(es) : "?";
+            AvatarInitial.Text = name.Trim().Length > 0 ? name.Trim()[..1].ToUpper(ptBr) : "?";
             CreditsText.Text = a.Unlimited
                 ? $"{a.PlanName} · ilimitado"
-                : $"{credits.ToString("N2", es)} créditos";
+                : $"{credits.ToString("N2", ptBr)} créditos";
             RenewText.Text = RenewsIn(a.RenewsAt);
             CreditsCard.ToolTip = a.Unlimited
                 ? $"Plano {a.PlanName} · transcrição ilimitada com uso justo"
-                : $"Plano {a.PlanName} · {a.IncludedCredits?.ToString("N2", es)} créditos por período";
+                : $"Plano {a.PlanName} · {a.IncludedCredits?.ToString("N2", ptBr)} créditos por período";
             CreditsCard.Visibility = Visibility.Visible;
             AccountStatus.Visibility = Visibility.Collapsed;
         }
@@ -323,14 +323,14 @@ public partial class MainWindow : Window
             }
             if (backend.Account is not null)
             {
-                var out_ = new Button { Content = "Sair", Style = (Style)FindResource("Btn.Ghost"), Margin = new Thickness(0, 0, 8, 0) };
-                out_.Click += async (_, _) =>
+                var signOut = new Button { Content = "Sair", Style = (Style)FindResource("Btn.Ghost"), Margin = new Thickness(0, 0, 8, 0) };
+                signOut.Click += async (_, _) =>
                 {
                     await backend.SignOutAsync();
                     await _app.RefreshAccountAsync();
                     if (NavBottom.SelectedItem is ListBoxItem { Tag: "settings" }) Page.Content = SettingsPage();
                 };
-                row.Children.Add(out_);
+                row.Children.Add(signOut);
             }
             var refresh = new Button { Content = "Atualizar saldo", Style = (Style)FindResource("Btn.Ghost") };
             refresh.Click += async (_, _) => await _app.RefreshAccountAsync();
@@ -359,9 +359,9 @@ public partial class MainWindow : Window
             row.Children.Add(signIn);
             if (t.Account is not null)
             {
-                var out_ = new Button { Content = "Sair", Style = (Style)FindResource("Btn.Ghost") };
-                out_.Click += (_, _) => { t.SignOut(); Page.Content = SettingsPage(); };
-                row.Children.Add(out_);
+                var signOut = new Button { Content = "Sair", Style = (Style)FindResource("Btn.Ghost") };
+                signOut.Click += (_, _) => { t.SignOut(); Page.Content = SettingsPage(); };
+                row.Children.Add(signOut);
             }
             Add(row);
             Add(Text($"Ao vivo: {options.LiveTranscribe}  ·  Final com falantes: {options.Diarize}  ·  Arquivo: {options.Transcribe}  ·  IA: {options.Chat}  ·  Tradução: {options.Translate}", "Text.Muted"));

@@ -129,7 +129,7 @@ public sealed partial class DetailViewModel : ObservableObject
         var byId = _detail.Segments.ToDictionary(s => s.Id);
         foreach (var block in SegmentGrouping.Group(_detail.Segments))
         {
-            var (translatedId, translationLanguage) = SegmentGrouping.TranslationOf(block, translationBySource);
+            var (translation, translationLanguage) = SegmentGrouping.TranslationOf(block, translationBySource);
             // Blank segments are dropped from the clickable parts but the block text is kept as
             // grouped.
             var parts = block.SegmentIds.Select(id => byId[id])
@@ -141,7 +141,7 @@ public sealed partial class DetailViewModel : ObservableObject
                 Format.Clock(block.StartMs),
                 block.Text,
                 block.Pass == SegmentPass.Live ? SegmentKind.Live : SegmentKind.Final,
-                translatedId, Languages.NameOf(translationLanguage),
+                translation, Languages.NameOf(translationLanguage),
                 parts));
         }
 

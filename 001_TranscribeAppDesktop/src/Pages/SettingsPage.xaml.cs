@@ -167,13 +167,13 @@ public partial class SettingsPage
         _levelTimer.Stop();
         // The field is cleared before the old source is stopped, so nothing that runs meanwhile
         // can reach a source being torn down.
-        var device = _meter;
+        var meter = _meter;
         _meter = null;
-        if (device is not null)
+        if (meter is not null)
         {
             // A failing Stop is swallowed so that Dispose still runs on the source.
-            try { device.Stop(); } catch (Exception) { }
-            device.Dispose();
+            try { meter.Stop(); } catch (Exception) { }
+            meter.Dispose();
         }
         _level = 0;
         ShowLevel();
@@ -268,7 +268,7 @@ public partial class SettingsPage
         System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe", logs) { UseShellExecute = true });
     }
 
-    // --- Gravação: alto-falantes e reunião ------------------------------------
+    // --- Gravação: falantes e reunião -----------------------------------------
     void LoadRecording()
     {
         SpeakersSwitch.IsChecked = _app.Settings.Get<bool>(SettingsStore.SeparateSpeakers, true);
@@ -285,12 +285,12 @@ public partial class SettingsPage
 
     void OnSystemAudioToggle(object sender, RoutedEventArgs e)
     {
-        var reunion = SystemAudioSwitch.IsChecked == true;
-        _app.Settings.Set(SettingsStore.CaptureMode, reunion ? CaptureModes.Meeting : CaptureModes.Microphone);
+        var meeting = SystemAudioSwitch.IsChecked == true;
+        _app.Settings.Set(SettingsStore.CaptureMode, meeting ? CaptureModes.Meeting : CaptureModes.Microphone);
         // Muting only applies in meeting mode. It is cleared and disabled when leaving that mode
         // so it cannot stay on unseen.
-        if (!reunion) { _app.Settings.Set(SettingsStore.MicMutedByDefault, false); MicMutedSwitch.IsChecked = false; }
-        MicMutedSwitch.IsEnabled = reunion;
+        if (!meeting) { _app.Settings.Set(SettingsStore.MicMutedByDefault, false); MicMutedSwitch.IsChecked = false; }
+        MicMutedSwitch.IsEnabled = meeting;
     }
 
     void OnMicMutedToggle(object sender, RoutedEventArgs e)
