@@ -118,14 +118,14 @@ public partial class RecordingRow : UserControl
     private void OnDeleteCancel(object sender, RoutedEventArgs e)
     {
         // Cancel only closes the popup; OnMenuClosed resets the confirmation state.
-        _ = MoreButton.IsChecked = false; // close the flyout
+        MoreButton.IsChecked = false; // close the flyout
     }
 
     private void OnDeleteConfirm(object sender, RoutedEventArgs e)
     {
         // The popup is closed before the event is raised, so a handler that removes this row does
         // not leave its flyout open.
-        _ = MoreButton.IsChecked = false; // close the flyout
+        MoreButton.IsChecked = false; // close the flyout
         DeleteRequested?.Invoke(this, EventArgs.Empty);
     }
 

@@ -1,13 +1,7 @@
-using System;
-using System.ComponentModel;
 using System.Diagnostics;
-using System.Runtime.InteropServices;
-using System.Text.Json;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using Microsoft.Win32;
 using TranscribeApp.Core;
 using TranscribeApp.Core.Backend;
 using TranscribeApp.Desktop.Services;
@@ -40,7 +34,7 @@ public partial class AccountTab : WinUserControl
 
     // Pode disparar de uma thread que não é a da interface.
     void OnAccountChanged() =>
-        Dispatcher.BeginInvoke((Action)Show);
+        Dispatcher.BeginInvoke(Show);
 
     void Show()
     {

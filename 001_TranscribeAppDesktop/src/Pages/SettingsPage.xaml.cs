@@ -1,6 +1,4 @@
-using System;
 using System.IO;
-using System.Linq;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
@@ -21,7 +19,7 @@ public partial class SettingsPage
     const int Bars = 10;
 
     readonly AppServices _app;
-    TranscribeApp.Core.Audio.MicrophoneSource? _meter;
+    MicrophoneSource? _meter;
     readonly System.Windows.Threading.DispatcherTimer _levelTimer = new() { Interval = TimeSpan.FromMilliseconds(80) };
     float _level;
     bool _loading;
@@ -135,7 +133,7 @@ public partial class SettingsPage
         MicProblem.Visibility = Visibility.Collapsed;
         try
         {
-            _meter = new TranscribeApp.Core.Audio.MicrophoneSource((MicCombo.SelectedItem as AudioDevice)?.Id);
+            _meter = new MicrophoneSource((MicCombo.SelectedItem as AudioDevice)?.Id);
             _meter.Samples += (samples, count) =>
             {
                 double sum = 0;

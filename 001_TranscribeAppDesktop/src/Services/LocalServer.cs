@@ -29,7 +29,7 @@ public sealed class LocalServer
     /// </summary>
     readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(2) };
 
-    BackendOptions _options;
+    readonly BackendOptions _options;
     public LocalServer(BackendOptions options) => _options = options;
 
     static string Exe => Path.Combine(Folder, "TranscribeApp.Server.exe");

@@ -1,9 +1,3 @@
-using System.Runtime.CompilerServices;
-using System.Windows;
-using Microsoft.Win32;
-using TranscribeApp.Core;
-using TranscribeApp.Core.Backend;
-
 namespace TranscribeApp.Desktop.Services;
 
 /// <summary>

@@ -1,14 +1,7 @@
-using System;
-using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Linq;
-using System.Runtime.CompilerServices;
-using System.Threading;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
-using TranscribeApp.Core;
 using TranscribeApp.Core.Audio;
 using TranscribeApp.Core.Backend;
 using TranscribeApp.Core.Capture;
@@ -162,7 +155,7 @@ public abstract partial class CaptureViewModel : ObservableObject
     /// </summary>
     protected virtual string TextSizeKey => "scribe_text_size";
     protected void LoadTextSize() =>
-  TextSize = Math.Clamp(App.Settings.Get<int>(TextSizeKey, (int)DefaultTextSize), MinTextSize, MaxTextSize);
+        TextSize = Math.Clamp(App.Settings.Get<int>(TextSizeKey, (int)DefaultTextSize), MinTextSize, MaxTextSize);
 
     partial void OnSearchChanged(string value) => Reload();
 

@@ -1,6 +1,8 @@
+using TranscribeApp.Desktop.Controls;
+
 namespace TranscribeApp.Desktop.ViewModels;
 
-public sealed record SegmentItem(string Speaker, int SpeakerIndex, string Time, string Text, TranscribeApp.Desktop.Controls.SegmentKind Kind, string Translation = "", string TranslationLanguage = "", IReadOnlyList<TranscribeApp.Desktop.Controls.TextPart>? Parts = null);
+public sealed record SegmentItem(string Speaker, int SpeakerIndex, string Time, string Text, SegmentKind Kind, string Translation = "", string TranslationLanguage = "", IReadOnlyList<TextPart>? Parts = null);
 
 public sealed record SpeakerItem(string Id, string Name, int Index, int Count)
 {
@@ -12,7 +14,7 @@ public sealed record SpeakerItem(string Id, string Name, int Index, int Count)
     public string Label => $"{Name} · {Count}";
 }
 
-public sealed record QuestionItem(string Prompt, TranscribeApp.Desktop.Controls.AiPanelState State, string Result, string Error);
+public sealed record QuestionItem(string Prompt, AiPanelState State, string Result, string Error);
 
 public static class Format
 {

@@ -104,7 +104,7 @@ public sealed partial class DetailViewModel : ObservableObject
                  Severity.Info, false),
             "failed" =>
                 ("Não deu para processar a gravação", r.LastError ?? "", Severity.Error, true),
-            _ => ((string?)null, (string?)null, Severity.Info, false)
+            _ => (null, null, Severity.Info, false)
         };
 
         var speakerNames = RecordingStore.SpeakerNames(_detail.Speakers, _detail.Segments);

@@ -1,5 +1,4 @@
 using TranscribeApp.Core.Data;
-using TranscribeApp.Desktop.Controls;
 using RecordingStatus = TranscribeApp.Desktop.Controls.RecordingStatus;
 
 namespace TranscribeApp.Desktop.ViewModels;

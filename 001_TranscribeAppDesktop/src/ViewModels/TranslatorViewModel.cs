@@ -152,16 +152,15 @@ public sealed partial class TranslatorViewModel : CaptureViewModel
     public void SwapPair()
         => (PairA, PairB) = (PairB, PairA);
 
-    protected override Core.Capture.TranslateSpec CreateSpec(out string? problem)
+    protected override TranslateSpec CreateSpec(out string? problem)
     {
         problem = null;
         if (!IsBetweenMode)
         {
-            string target = TargetCode;
             // Auto becomes a null list, which leaves the spoken language to detection; any other
             // choice is passed as the single candidate.
             IReadOnlyList<string>? spoken = SpokenCode == Auto ? null : [SpokenCode];
-            return TranslateSpec.To(target, spoken);
+            return TranslateSpec.To(TargetCode, spoken);
         }
         if (PairA == PairB)
         {
@@ -182,7 +181,7 @@ public sealed partial class TranslatorViewModel : CaptureViewModel
     /// </summary>
     protected override void OnCapturingChanged() => CanChangeLanguages = !IsCapturing;
 
-    protected override void ShowLive(Core.Capture.LiveTranscript transcript)
+    protected override void ShowLive(LiveTranscript transcript)
     {
         // Only the last 200 items are rebuilt on each refresh, so older lines drop off both boxes
         // while the transcript keeps growing.
@@ -224,7 +223,7 @@ public sealed partial class TranslatorViewModel : CaptureViewModel
         Sync(BoxB, recent.Select((i, n) => Box(i, PairB, showSpeaker[n])).ToList());
     }
 
-    private static BoxLine Box(Core.Capture.LiveTranscript.Snapshot i, string code, bool showSpeaker)
+    private static BoxLine Box(LiveTranscript.Snapshot i, string code, bool showSpeaker)
     {
         // A line counts as spoken in this box's language when its detected language maps to the
         // same code, compared without case; then it shows the original text, otherwise the
