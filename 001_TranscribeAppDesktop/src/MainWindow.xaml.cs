@@ -78,7 +78,7 @@ public partial class MainWindow : Window
                     _ = _app.RefreshAccountAsync();
                 };
             }
-            // Replacing the window content detaches Root, and line 140 puts it back. The sidebar
+            // Replacing the window content detaches Root, and the else branch puts it back. The sidebar
             // and pages keep their state while they are hidden.
             Content = _welcome;
         }

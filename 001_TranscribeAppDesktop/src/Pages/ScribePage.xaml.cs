@@ -65,7 +65,7 @@ public partial class ScribePage : UserControl
     /// <summary>Open the options popup.</summary>
     public void OpenOptions() => OptionsButton.IsChecked = true;
 
-    /// <summary>Currently open popup panel, for toggle-shortcut handling.</summary>
+    /// <summary>The open popup's panel and the button it hangs from, or null; the window's screenshot draws it.</summary>
     public (FrameworkElement Panel, FrameworkElement Anchor)? OpenPanel =>
         DiscardPopup.IsOpen && DiscardPopup.Child is FrameworkElement d ? (d, DiscardButton)
         : OptionsPopup.IsOpen && OptionsPopup.Child is FrameworkElement o ? (o, OptionsButton)

@@ -1,6 +1,6 @@
 namespace TranscribeApp.Desktop.Services;
 
 /// <summary>
-/// System presumably follows the operating system setting; Light and Dark force a theme.
+/// System follows the Windows app theme setting; Light and Dark force a theme.
 /// </summary>
 public enum AppTheme { System, Light, Dark }

@@ -12,7 +12,7 @@ public sealed class ScribeViewModel : CaptureViewModel
 
     public ScribeViewModel(Services.AppServices app) : base(app, RecordingKind.Transcribe) => LoadTextSize();
 
-    /// <summary>Name of the chosen live language, e.g. "Português (Brasil)".</summary>
+    /// <summary>Name of the chosen live language, e.g. "Português".</summary>
     public string LanguageLabel => Languages.NameOf(App.Options.LiveLanguage);
 
     /// <summary>UI-only states for the per-page gallery and tests.</summary>
